@@ -1,0 +1,94 @@
+using System;
+using System.Collections.Generic;
+
+namespace WinFileSearch.Requests
+{
+    /// <summary>
+    /// Search criteria; the rounded dates widen a single instant into a whole period.
+    /// </summary>
+    class SearchRequest
+    {
+        public string FolderPath { get; init; }
+        public IReadOnlySet<string>? Extensions { get; init; }
+        public DateTime? StartDate { get; init; }
+        public DateTime? EndDate { get; init; }
+        public DateFilterOption Filter { get; init; }
+        public bool FilterByCreatedDateOnly { get; init; }
+        public DateTime? RoundedStartDate { get; private set; }
+
+        public DateTime? RoundedEndDate { get; private set; } 
+
+        /// <summary>
+        /// The extensions set is kept as given; null presumably means no extension filter.
+        /// </summary>
+        public SearchRequest(string folderPath, DateTime? startDate, DateTime? endDate, DateFilterOption filter, IReadOnlySet<string>? extensions)
+        {
+            FolderPath = folderPath;
+            StartDate = startDate;
+            EndDate = endDate;
+            RoundedStartDate = startDate;
+
+            // Set when the end date was widened, so the plain copy below is skipped.
+            bool flag = false;
+            if (StartDate != null && EndDate != null)
+            {
+                int startYear = StartDate.Value.Year;
+                int endYear = EndDate.Value.Year;
+
+                int startMonth = StartDate.Value.Month;
+                int endMonth = EndDate.Value.Month;
+
+                int startDay = StartDate.Value.Day;
+                int endDay = EndDate.Value.Day;
+
+                int startHour = StartDate.Value.Hour;
+                int endHour = EndDate.Value.Hour;
+
+                int startMinute = StartDate.Value.Minute;
+                int endMinute = EndDate.Value.Minute;
+
+                int startSecond = StartDate.Value.Second;
+                int endSecond = EndDate.Value.Second;
+
+                // Only start and end equal to the second are widened; fractions of a second are
+                // not compared.
+                if (startYear == endYear &&
+                    startMonth == endMonth &&
+                    startDay == endDay &&
+                    startHour == endHour &&
+                    startMinute == endMinute &&
+                    startSecond == endSecond)
+                {
+                    // Midnight means a whole day, for example 5 Jan 00:00:00 gives an end of
+                    // 23:59:59.
+                    if (StartDate.Value.Second == 0 &&
+                        StartDate.Value.Minute == 0 &&
+                        StartDate.Value.Hour == 0)
+                    {
+                        RoundedEndDate = endDate + new TimeSpan(23, 59, 59);
+                        flag = true;
+                    }
+                    else if (StartDate.Value.Second == 0 &&
+                        StartDate.Value.Minute == 0)
+                    {
+                        RoundedEndDate = endDate + new TimeSpan(0, 59, 59);
+                        flag = true;
+                    }
+                    else if (StartDate.Value.Second == 0)
+                    {
+                        RoundedEndDate = endDate + new TimeSpan(0, 0, 59);
+                        flag = true;
+                    }
+                }
+            }
+
+            if (!flag)
+            {
+                RoundedEndDate = endDate;
+            }
+
+            Filter = filter;
+            Extensions = extensions;
+        }
+    }
+}
