@@ -1,6 +1,5 @@
 using System;
 using System.Windows;
-using Windows.Media.Playback;
 using WinFileSearch.Interfaces;
 using WinFileSearch.Models;
 using WinFileSearch.ViewModels;

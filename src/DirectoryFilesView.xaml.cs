@@ -16,6 +16,7 @@ using WinFileSearch.Models;
 using WinFileSearch.Properties;
 using WinFileSearch.Requests;
 using WinFileSearch.ViewModels;
+using Utilities = WinFileSearch.ViewModels.Utilities;
 
 namespace WinFileSearch
 {

@@ -945,7 +945,7 @@ public partial class FolderTreeView : TreeView, IFolderTree
                                 ExpandAllParents(partitionItem.Parent as FolderTreeViewItem);
                                 partitionItem.IsExpanded = true;
                                 partitionItem.IsSelected = true;
-                                ExpandSubtree(partitionItem);
+                                partitionItem.ExpandSubtree();
                                 Mouse.OverrideCursor = Cursors.AppStarting;
                             }
                         }
@@ -1317,7 +1317,7 @@ public partial class FolderTreeView : TreeView, IFolderTree
     {
         if (deviceScanner != _DeviceScanner) return;
 
-        if (ex != null) request.OnCancelledLoadingData(GetAllMessages(ex));
+        if (ex != null) request.OnCancelledLoadingData(ex.GetAllMessages());
         OnLoadDataCompleted?.Invoke();
         Mouse.OverrideCursor = null;
     }

@@ -29,7 +29,7 @@ namespace WinFileSearch {
       // it is pushed here on every set to keep typed page numbers within range.
       set {
         SetValue(PageCountProperty, value);
-        ValidationRuleCollection collection = CurrentPage.GetBindingExpression(TextBox.TextProperty).ParentBinding.ValidationRules;
+        var collection = CurrentPage.GetBindingExpression(TextBox.TextProperty).ParentBinding.ValidationRules;
         foreach (ValidationRule rule in collection) {
           if (rule is PageNumberValidationRule pageNumberRule) pageNumberRule.PageCount = value;
         }

@@ -309,7 +309,7 @@ namespace WinFileSearch
 
     private void HelpTocMenuItem_Click(object sender, RoutedEventArgs e)
     {
-      App.Current.ShowHelpDlg(string.Empty);
+      App.Current.ShowHelpDlg(string.Empty, string.Empty, null!);
     }
 
     private void SettingsMenuItem_Click(object sender, RoutedEventArgs e)

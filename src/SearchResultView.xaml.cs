@@ -16,9 +16,10 @@ using WinFileSearch.Components;
 using WinFileSearch.Errors;
 using WinFileSearch.Interfaces;
 using WinFileSearch.Models;
-using WinFileSearch.Models.Win32;
 using WinFileSearch.Requests;
 using WinFileSearch.ViewModels;
+using FileInfo = System.IO.FileInfo;
+using Utilities = WinFileSearch.ViewModels.Utilities;
 
 namespace WinFileSearch
 {

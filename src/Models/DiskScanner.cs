@@ -283,7 +283,7 @@ namespace WinFileSearch.Models
 				}
 
 				// Returns early, so base.OnProgress does not also handle add requests.
-				App.Current.SetProgress(isDefinitive: true, progressPercentage);
+				App.Current.SetProgress(visible: true, progressPercentage);
 				return;
 			}
 

@@ -6,7 +6,6 @@ using System.Management;
 using System.Security.Principal;
 using WinFileSearch.FAT;
 using WinFileSearch.NTFS;
-using WinFileSearch.Partitions;
 using WinFileSearch.Properties;
 
 namespace WinFileSearch.Models

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using WinFileSearch.Interfaces;
 using WinFileSearch.Models;
 using WinFileSearch.Properties;
-using static WinFileSearch.Analysis.DiskWork;
 
 namespace WinFileSearch.NTFS
 {

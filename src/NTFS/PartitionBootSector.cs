@@ -2,7 +2,6 @@ using System.Collections.Immutable;
 using System.Diagnostics.CodeAnalysis;
 using System.Text;
 using WinFileSearch.Interfaces;
-using WinFileSearch.IO;
 using WinFileSearch.Models;
 using WinFileSearch.Properties;
 namespace WinFileSearch.NTFS

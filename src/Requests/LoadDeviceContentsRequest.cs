@@ -1,4 +1,5 @@
 using WinFileSearch.Interfaces;
+using WinFileSearch.Models;
 using WinFileSearch.ViewModels;
 
 namespace WinFileSearch.Requests

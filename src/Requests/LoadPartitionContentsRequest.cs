@@ -1,4 +1,5 @@
 using WinFileSearch.Interfaces;
+using WinFileSearch.Models;
 using WinFileSearch.NTFS;
 using WinFileSearch.ViewModels;
 using Res = WinFileSearch.Properties.Resources;

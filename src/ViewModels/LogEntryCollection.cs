@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 
 using WinFileSearch.Components;
-using WinFileSearch.Utilities;
 
 namespace WinFileSearch.ViewModels;
 

@@ -83,7 +83,7 @@ internal class TreeNodeDiskInfo : TreeNodeDeviceInfo
 		fullName += Disk.Dynamic == true ? Resources.PropertyName_Dynamic : Resources.PropertyName_Basic;
 		if (Disk.Size.HasValue)
 		{
-			fullName += ", " + Utilities.SizeToString(Disk.Size.Value);
+			fullName += ", " + Models.Utilities.SizeToString(Disk.Size.Value);
 		}
 		fullName += ")";
 		return fullName;
@@ -115,7 +115,7 @@ internal class TreeNodeDiskInfo : TreeNodeDeviceInfo
 		}
 		if (Disk.Size.HasValue)
 		{
-			descr.Append(Resources.SizeInDiskDescription).Append(Utilities.SizeToString(Disk.Size.Value));
+			descr.Append(Resources.SizeInDiskDescription).Append(Models.Utilities.SizeToString(Disk.Size.Value));
 		}
 		return descr.ToString();
 	}

@@ -34,7 +34,7 @@ internal static class Utilities
         using var partitionStream = new PartitionStream(deletedFile.Partition);
         // FileMode.Create truncates an existing file; the dialog has already asked before
         // overwrite.
-        using var fs = new FileStream(filePath, FileMode.Create, FileAccess.ReadWrite, FileShare.Read);
+        using var fs = new FileStream(filePath, FileMode.Create, System.IO.FileAccess.ReadWrite, System.IO.FileShare.Read);
         using var writer = new StreamWriter(fs);
         try
         {
@@ -71,7 +71,7 @@ internal static class Utilities
                 () =>
                 {
                     using var partitionStream = new PartitionStream(deletedFile.Partition);
-                    using var fs = new FileStream(filePath, FileMode.Create, FileAccess.ReadWrite, FileShare.Read);
+                    using var fs = new FileStream(filePath, FileMode.Create, System.IO.FileAccess.ReadWrite, System.IO.FileShare.Read);
                     using var writer = new StreamWriter(fs);
                     {
                         deletedFile.CopyTo(partitionStream, fs);
