@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.IO;
 
 using Microsoft.Extensions.Logging;
 

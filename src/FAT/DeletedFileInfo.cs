@@ -1,3 +1,4 @@
+using System.IO;
 using WinFileSearch.Interfaces;
 
 namespace WinFileSearch.FAT

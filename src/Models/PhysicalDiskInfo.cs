@@ -268,4 +268,21 @@ namespace WinFileSearch.Models
             properties[Properties.Resources.PropertyName_BusType] = BusType.ToString();
         }
     }
+
+    /// <summary>
+    /// MSFT_PhysicalDisk MediaType values that DiskInfo compares against.
+    /// </summary>
+    enum MEDIA_TYPE : ushort
+    {
+        HDD = PhysicalDiskInfo.MEDIATYPE_HDD,
+        SSD = PhysicalDiskInfo.MEDIATYPE_SSD,
+    }
+
+    /// <summary>
+    /// MSFT_PhysicalDisk BusType values that DiskInfo compares against.
+    /// </summary>
+    enum STORAGE_BUS_TYPE : ushort
+    {
+        BusTypeNVMe = PhysicalDiskInfo.BUSTYPE_NVME,
+    }
 }
