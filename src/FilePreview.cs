@@ -37,7 +37,7 @@ namespace WinFileSearch {
             try {
               // The file is opened with ReadWrite sharing so it can still be read while another
               // process has it open for writing.
-              _FileStream = System.IO.File.Open(FilePath, FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
+              _FileStream = System.IO.File.Open(FilePath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
               stream.Initialize(new InteropServicesStream(_FileStream), 0);
             }
             catch {

@@ -60,7 +60,7 @@ namespace WinFileSearch.NTFS
         /// Copies the data attributes of an NTFS file into the target stream, in attribute-number
         /// order, so the pieces of the data are written in sequence.
         /// </summary>
-        public override void CopyFile(IDeletedFile deletedFile, IPartitionStream srcStream, Stream targetStream)
+        public override void CopyFile(Interfaces.IDeletedFile deletedFile, IPartitionStream srcStream, Stream targetStream)
         {
             if (deletedFile is not DeletedFileInfo deletedFileInfo) {
                 throw new ArgumentException(Properties.Resources.UnexpectedPartitionError, nameof(deletedFile));
@@ -83,7 +83,7 @@ namespace WinFileSearch.NTFS
                 }
             }
             catch (Exception ex) {
-                _ = App.Current.AddLogEntry(new LogEntry(ex.Message, LogLevel.Error) { Tag = this.GetDisplayName() });
+                App.Current.AddLogEntry(new LogEntry(ex.Message, LogLevel.Error) { Tag = this.GetDisplayName() });
             }
         }
 
@@ -226,7 +226,7 @@ namespace WinFileSearch.NTFS
                     }
                 }
                 catch (Exception ex) {
-                    _ = App.Current.AddLogEntry(new LogEntry(ex.Message, LogLevel.Error) { Tag = this.GetDisplayName() });
+                    App.Current.AddLogEntry(new LogEntry(ex.Message, LogLevel.Error) { Tag = this.GetDisplayName() });
                 }
             }
             // The list is emptied after processing. Callers also remove its key from the
@@ -343,11 +343,11 @@ namespace WinFileSearch.NTFS
                     // Records that fail with record type 0 are skipped without a log entry. Other
                     // types are logged.
                     if (ex.RecordType != 0) {
-                        _ = App.Current.AddLogEntry(new LogEntry(ex.Message, LogLevel.Error) { Tag = scanner.Request.LocationName });
+                        App.Current.AddLogEntry(new LogEntry(ex.Message, LogLevel.Error) { Tag = scanner.Request.LocationName });
                     }
                 }
                 catch (Exception ex) {
-                    _ = App.Current.AddLogEntry(new LogEntry(ex.Message, LogLevel.Error) { Tag = scanner.Request.LocationName });
+                    App.Current.AddLogEntry(new LogEntry(ex.Message, LogLevel.Error) { Tag = scanner.Request.LocationName });
                 }
 
                 if (progressPercent != completedProgress) {
@@ -397,11 +397,11 @@ namespace WinFileSearch.NTFS
                 }
                 catch (RecordHeaderTypeException ex) {
                     if (ex.RecordType != 0) {
-                        _ = App.Current.AddLogEntry(new LogEntry(ex.Message, LogLevel.Error) { Tag = scanner.Request.LocationName });
+                        App.Current.AddLogEntry(new LogEntry(ex.Message, LogLevel.Error) { Tag = scanner.Request.LocationName });
                     }
                 }
                 catch (Exception ex) {
-                    _ = App.Current.AddLogEntry(new LogEntry(ex.Message, LogLevel.Error) { Tag = scanner.Request.LocationName });
+                    App.Current.AddLogEntry(new LogEntry(ex.Message, LogLevel.Error) { Tag = scanner.Request.LocationName });
                 }
 
                 if (progressPercent != completedProgress) {
@@ -529,7 +529,7 @@ namespace WinFileSearch.NTFS
                 catch (Exception ex) {
                     // If the in-use check fails, the record is treated as deleted.
                     fileRecordHeader.IsInUse = false;
-                    _ = App.Current.AddLogEntry(new LogEntry(ex.Message, LogLevel.Warning) { Tag = this.GetDisplayName() });
+                    App.Current.AddLogEntry(new LogEntry(ex.Message, LogLevel.Warning) { Tag = this.GetDisplayName() });
                 }
             }
             else {
@@ -582,7 +582,7 @@ namespace WinFileSearch.NTFS
             try {
                 this.MFT = new MasterFileTable(fileRecordHeader.Buffer, this.BootSector);
                 if (this.MFT is not null) {
-                    _ = App.Current.AddLogEntry(new LogEntry(string.Format(Properties.Resources.MftFound, fileOffset), LogLevel.Information) { Tag = diskScanner.Request.LocationName });
+                    App.Current.AddLogEntry(new LogEntry(string.Format(Properties.Resources.MftFound, fileOffset), LogLevel.Information) { Tag = diskScanner.Request.LocationName });
                 }
             }
             catch {
@@ -599,7 +599,7 @@ namespace WinFileSearch.NTFS
         {
             this.LogFilesFromMft(diskScanner, e, deviceStream, traceFileWriter);
 
-            _ = App.Current.AddLogEntry(new LogEntry(Properties.Resources.LoadingDirectories, LogLevel.Information) { Tag = this.GetDisplayName() });
+            App.Current.AddLogEntry(new LogEntry(Properties.Resources.LoadingDirectories, LogLevel.Information) { Tag = this.GetDisplayName() });
 
             // The buffer holds the cluster size in bytes times 1024. For example, 4096 * 1024
             // bytes = 4 MiB is read per pass.

@@ -152,7 +152,7 @@ namespace WinFileSearch.NTFS
             return Convert.ToByte(DefaultClusterSizes.Last().Value / bytesPerSector);
         }
         internal IPartitionStream GetPartitionStream(DeviceStream deviceStream)
-            => new DeviceStreamSegment(baseStream: deviceStream, offset: this.PartitionOffset!.Value);
+            => new DeviceStreamSegment(deviceStream, this.PartitionOffset!.Value, null);
         public static PartitionBootSector? ReadFrom(IPartitionStream partitionStream)
         {
             var buffer = new byte[partitionStream.BytesPerSector];
