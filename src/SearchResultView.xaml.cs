@@ -364,7 +364,7 @@ namespace WinFileSearch
                                                         StartDateFilters.SelectedDateTime,
                                                         EndDateFilters.SelectedDateTime,
                                                         DateTimeFilterOption,
-                                                        _FileExtensions));
+                                                        _FileExtensions) { FilterString = this.FilterString });
 
             // The search settings are saved only when a search actually starts, and only if one of
             // them changed.
@@ -1078,6 +1078,8 @@ namespace WinFileSearch
                     // reason, and the set's comparer ignores case.
                     filteredFileList = filteredFileList.Where(f => request.Extensions.Contains(Path.GetExtension(f.Name)));
                 }
+
+                filteredFileList = filteredFileList.Where(f => request.IsMatch(f.FullName));
 
                 // A missing start or end date leaves that side of the range open. With neither
                 // date set, no date filter is applied.

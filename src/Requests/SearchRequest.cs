@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Microsoft.Extensions.FileSystemGlobbing;
 
 namespace WinFileSearch.Requests
 {
@@ -17,6 +18,14 @@ namespace WinFileSearch.Requests
         public DateTime? RoundedStartDate { get; private set; }
 
         public DateTime? RoundedEndDate { get; private set; } 
+
+        /// <summary>
+        /// A path pattern such as **\name or **\*name*\; a leading "!" excludes what it matches.
+        /// Empty means no name filter.
+        /// </summary>
+        public string? FilterString { get; init; }
+
+        private Matcher? _FilterMatcher;
 
         /// <summary>
         /// The extensions set is kept as given; null presumably means no extension filter.
@@ -89,6 +98,35 @@ namespace WinFileSearch.Requests
 
             Filter = filter;
             Extensions = extensions;
+        }
+
+        /// <summary>
+        /// Whether a file's path passes the name filter; the drive and leading separators are left
+        /// out, so the pattern matches the path from its root.
+        /// </summary>
+        public bool IsMatch(string path)
+        {
+            if (string.IsNullOrEmpty(FilterString))
+            {
+                return true;
+            }
+
+            if (_FilterMatcher == null)
+            {
+                _FilterMatcher = new Matcher(StringComparison.OrdinalIgnoreCase);
+                if (FilterString.StartsWith('!'))
+                {
+                    _FilterMatcher.AddInclude("**/*");
+                    _FilterMatcher.AddExclude(FilterString[1..].Replace('\\', '/'));
+                }
+                else
+                {
+                    _FilterMatcher.AddInclude(FilterString.Replace('\\', '/'));
+                }
+            }
+
+            string relativePath = path[(path.IndexOf(':') + 1)..].Replace('\\', '/').TrimStart('/');
+            return _FilterMatcher.Match(relativePath).HasMatches;
         }
     }
 }
