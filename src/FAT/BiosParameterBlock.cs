@@ -106,7 +106,7 @@ namespace WinFileSearch.FAT
 
             if (ex != null) errorExceptions.Add(ex);
 
-            while (true)
+            while (remainingFileSize > 0)
             {
                 ushort nextClusterIndex = GetNextClusterIndex(clusterIndex);
                 if (nextClusterIndex == EndOfClusterChainMark)
@@ -147,6 +147,11 @@ namespace WinFileSearch.FAT
                 }
 
                 clusters.Add(intClusterIndex);
+            }
+
+            if (errorExceptions.Count > 0)
+            {
+                throw new AggregateException(errorExceptions);
             }
         }
 

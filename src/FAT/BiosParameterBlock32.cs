@@ -129,7 +129,7 @@ namespace WinFileSearch.FAT
 
             uint clusterIndex = firstCluster;
 
-            while (true)
+            while (remainingSize > 0)
             {
                 uint nextClusterIndex = GetNextClusterIndex(clusterIndex);
 
@@ -183,6 +183,11 @@ namespace WinFileSearch.FAT
                 }
 
                 clusters.Add(clusterIndex);
+            }
+
+            if (clusterExceptions.Count > 0)
+            {
+                throw new AggregateException(clusterExceptions);
             }
         }
 

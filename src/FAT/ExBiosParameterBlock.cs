@@ -170,7 +170,7 @@ namespace WinFileSearch.FAT
             }
 
             uint previousClusterIndex = firstCluster;
-            while (true)
+            while (remainingSize > 0)
             {
                 var nextClusterIndex = GetNextClusterIndex(previousClusterIndex);
                 if (nextClusterIndex == EndOfClusterChainMark)
@@ -479,7 +479,7 @@ namespace WinFileSearch.FAT
 
         public static bool ValidateBuffer(byte[] buffer, uint startIndex)
         {
-            var systemName = Encoding.ASCII.GetString(buffer, 3, 8);
+            var systemName = Encoding.ASCII.GetString(buffer, (int)startIndex + 3, 8);
             if (systemName != "EXFAT   ")
             {
                 return false;
