@@ -716,7 +716,7 @@ namespace WinFileSearch.NTFS
                 if (newAddFileHeaderRequests.Value.Any(v => !v.AttributeFileName.IsSystemAndHidden() && !v.IsDirectory)) {
                     var sortedAddFileHeaderRequests = newAddFileHeaderRequests.Value.Where(v => !v.AttributeFileName.IsSystemAndHidden() && !v.IsDirectory).ToList();
                     var creationTimeLow = sortedAddFileHeaderRequests.Min(f => f.AttributeFileName.CreationTime);
-                    var creationTimeHigh = sortedAddFileHeaderRequests.Min(f => f.AttributeFileName.CreationTime);
+                    var creationTimeHigh = sortedAddFileHeaderRequests.Max(f => f.AttributeFileName.CreationTime);
                     var parentDirectory = rootDeletedDirectory.FindDeletedDirectory(newAddFileHeaderRequests.Key, creationTimeLow, creationTimeHigh);
                     if (parentDirectory is not null) {
                         foreach (var addFileHeaderRequest in sortedAddFileHeaderRequests) {
