@@ -33,7 +33,7 @@ namespace WinFileSearch {
         // the path.
         ImageHandler.GetLocation(FilePath, MAX_FILE_PATH_LENGTH, ref priority, ref size, -1, ref firstColor);
         IntPtr bitmapHandle = ImageHandler.Extract();
-        Imaging.CreateBitmapSourceFromHBitmap(bitmapHandle, IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+        Content = new System.Windows.Controls.Image { Source = Imaging.CreateBitmapSourceFromHBitmap(bitmapHandle, IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions()) };
         // The HBITMAP from Extract is owned here and has to be deleted after conversion to avoid
         // leaking a GDI handle.
         DeleteObject(bitmapHandle);
