@@ -116,6 +116,7 @@ namespace WinFileSearch.Models
 		private void OnRunWorkerCompleted(object? sender, RunWorkerCompletedEventArgs e)
 		{
 			_Stopwatch.Stop();
+			App.Current.SetProgress(false, 0);
 			if (e.Error != null)
 			{
 				OnCancelled?.Invoke(this, Request, e.Error);
