@@ -78,6 +78,22 @@ namespace WinFileSearch.Tests
 		}
 
 		[Fact]
+		public void Fat12TablePacksTwoEntriesInThreeBytes()
+		{
+			var image = new byte[4 * Sector];
+			Fat16BootSector().CopyTo(image, 0);
+			PutText(image, 54, "FAT12   ");
+			new byte[] { 0xF8, 0xFF, 0xFF, 0x03, 0x40, 0x00 }.CopyTo(image, Sector);
+			var block = Assert.IsType<BiosParameterBlock>(new BootSector(new ReadOnlySpan<byte>(image, 0, Sector)).BiosParameterBlock);
+			var stream = new MemoryPartitionStream(image);
+			stream.Seek(Sector);
+
+			block.ReadFAT(stream);
+
+			Assert.Equal(new uint?[] { 0xFF8, 0xFFF, 0x003, 0x004 }, Enumerable.Range(0, 4).Select(block.GetFat));
+		}
+
+		[Fact]
 		public void SectorWithoutEndMarkIsNoBootSector()
 		{
 			var sector = Fat16BootSector();
