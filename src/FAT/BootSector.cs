@@ -140,17 +140,9 @@ namespace WinFileSearch.FAT
 
             try
             {
-                var validRootClusters = new Dictionary<uint, IClusterOwner>();
-
-                var rootCluster = BiosParameterBlock.GetRootCluster();
-                // Clusters 0 and 1 are never data clusters, so only a root cluster above 1 is
-                // recorded as owned by the parameter block.
-                if (rootCluster > 1)
-                    validRootClusters.Add(rootCluster, (IClusterOwner)BiosParameterBlock);
-
                 var loadingProgress = new LoadingProgressForDiskScan(
                     GetClusterCount(),
-                    validRootClusters,
+                    GetValidRootClusters(),
                     BiosParameterBlock.GetSectorCount() * Convert.ToUInt64(BiosParameterBlock.BytesPerSector),
                     Convert.ToUInt64(PartitionOffset),
                     Convert.ToUInt64(diskInfo.Size));
@@ -171,6 +163,22 @@ namespace WinFileSearch.FAT
                 partitionStream.Seek(fatOffset);
                 return new DeletedFatPartitionInfo(diskInfo, this, null);
             }
+        }
+
+        /// <summary>
+        /// The root directory's first cluster, owned by the parameter block.
+        /// </summary>
+        public Dictionary<uint, IClusterOwner> GetValidRootClusters()
+        {
+            var validRootClusters = new Dictionary<uint, IClusterOwner>();
+
+            var rootCluster = BiosParameterBlock.GetRootCluster();
+            // Clusters 0 and 1 are never data clusters, so only a root cluster above 1 is
+            // recorded as owned by the parameter block.
+            if (rootCluster > 1)
+                validRootClusters.Add(rootCluster, (IClusterOwner)BiosParameterBlock);
+
+            return validRootClusters;
         }
 
         /// <summary>

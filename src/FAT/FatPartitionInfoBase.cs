@@ -59,7 +59,7 @@ namespace WinFileSearch.FAT
 
         public override void LoadFiles(PartitionScanner scanner, DoWorkEventArgs e, IPartitionStream partitionStream)
         {
-            LoadRootDirectory(scanner, e, partitionStream, new LoadingProgress(BootSector.GetClusterCount(), GetClaimedRootClusters()));
+            LoadRootDirectory(scanner, e, partitionStream, new LoadingProgress(BootSector.GetClusterCount(), BootSector.GetValidRootClusters()));
         }
 
         /// <summary>
@@ -70,7 +70,7 @@ namespace WinFileSearch.FAT
         {
             var position = deviceStream.CurrentPosition;
             BootSector.BiosParameterBlock = BootSector.BiosParameterBlock.DuplicateForDiskScan();
-            var loadingProgress = new LoadingProgressForDiskScan(BootSector.GetClusterCount(), GetClaimedRootClusters(),
+            var loadingProgress = new LoadingProgressForDiskScan(BootSector.GetClusterCount(), BootSector.GetValidRootClusters(),
                 Size ?? 0, PartitionOffset, Convert.ToUInt64(deviceStream.Length));
             try
             {
@@ -130,21 +130,6 @@ namespace WinFileSearch.FAT
             }
 
             rootDirectory.LoadContents(scanner, this, e, partitionStream, BootSector, loadingProgress);
-        }
-
-        /// <summary>
-        /// The root directory's first cluster belongs to the parameter block; clusters 0 and 1 are
-        /// never data clusters.
-        /// </summary>
-        private Dictionary<uint, IClusterOwner> GetClaimedRootClusters()
-        {
-            var claimedClusters = new Dictionary<uint, IClusterOwner>();
-            var rootCluster = BootSector.BiosParameterBlock.GetRootCluster();
-            if (rootCluster > 1)
-            {
-                claimedClusters.Add(rootCluster, BootSector.BiosParameterBlock);
-            }
-            return claimedClusters;
         }
     }
 }
