@@ -1,16 +1,13 @@
 using System.Text;
 using WinFileSearch.FAT;
 using Xunit;
+using static WinFileSearch.Tests.Bytes;
 
 namespace WinFileSearch.Tests
 {
 	public class FatTests
 	{
 		private const int Sector = 512;
-
-		private static void Put16(byte[] b, int offset, int value) => BitConverter.GetBytes((ushort)value).CopyTo(b, offset);
-
-		private static void Put32(byte[] b, int offset, uint value) => BitConverter.GetBytes(value).CopyTo(b, offset);
 
 		private static void PutText(byte[] b, int offset, string text) => Encoding.ASCII.GetBytes(text).CopyTo(b, offset);
 

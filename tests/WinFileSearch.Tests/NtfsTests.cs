@@ -1,6 +1,7 @@
 using System.Text;
 using WinFileSearch.NTFS;
 using Xunit;
+using static WinFileSearch.Tests.Bytes;
 
 namespace WinFileSearch.Tests
 {
@@ -8,12 +9,6 @@ namespace WinFileSearch.Tests
 	{
 		private const int Sector = 512;
 		private const ulong RootReference = 5UL | 5UL << 48;
-
-		private static void Put16(byte[] b, int offset, int value) => BitConverter.GetBytes((ushort)value).CopyTo(b, offset);
-
-		private static void Put32(byte[] b, int offset, uint value) => BitConverter.GetBytes(value).CopyTo(b, offset);
-
-		private static void Put64(byte[] b, int offset, ulong value) => BitConverter.GetBytes(value).CopyTo(b, offset);
 
 		/// <summary>
 		/// 512-byte sectors and clusters, 1024-byte file records (0xF6).
