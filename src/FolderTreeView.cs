@@ -628,6 +628,7 @@ public partial class FolderTreeView : TreeView, IFolderTree
         {
             Mouse.OverrideCursor = null;
             IsEnabled = true;
+            OnLoadDataCompleted?.Invoke();
             return true;
         }
 
@@ -1092,6 +1093,7 @@ public partial class FolderTreeView : TreeView, IFolderTree
             LoadPhysicalDisks();
             Mouse.OverrideCursor = null;
             IsEnabled = true;
+            OnLoadDataCompleted?.Invoke();
             App.Current.SetStatusText(Properties.Resources.Ready);
         }
         else
@@ -1273,6 +1275,7 @@ public partial class FolderTreeView : TreeView, IFolderTree
                     Items.Add(treeNodeItem);
                     return treeNodeItem;
                 });
+                e.Result = treeItem.TreeNodeInfo;
             }
             catch (Exception ex)
             {
@@ -1469,7 +1472,7 @@ public partial class FolderTreeView : TreeView, IFolderTree
             // Health information is optional. Any failure here is logged at debug level only, and
             // loading goes on without it.
             ManagementObjectSearcher physicalDiskSearcher = new ManagementObjectSearcher(@"SELECT * FROM MSFT_PhysicalDisk")
-            { Scope = new ManagementScope(@"\\root\microsoft\windows\storage") };
+            { Scope = new ManagementScope(@"\\.\root\microsoft\windows\storage") };
 
             var physicalDisks = physicalDiskSearcher.Get().Cast<ManagementObject>().ToList();
             foreach (DiskInfo disk in disks)

@@ -225,12 +225,12 @@ namespace WinFileSearch.Components
 		IEnumerable<IFolderTreeItem> IFolderTreeItem.Items => this.Items.Cast<IFolderTreeItem>();
 
 		/// <summary>
-		/// Only visible FolderTreeViewItem instances join the tree; collapsed ones and other
-		/// implementations are kept in HiddenItems instead.
+		/// FolderTreeViewItem instances join the tree, collapsed ones too so that ShowSystemFiles
+		/// can show them again; other implementations are kept in HiddenItems instead.
 		/// </summary>
 		void IFolderTreeItem.AddItem( IFolderTreeItem item )
 		{
-			if ( item is FolderTreeViewItem fti && fti.Visibility != Visibility.Collapsed )
+			if ( item is FolderTreeViewItem fti )
 			{
 				this.Items.Add( fti );
 			}
