@@ -71,7 +71,9 @@ public partial class FolderTreeView : TreeView, IFolderTree
         else if (request.RootViewItem.TreeNodeInfo is TreeNodeDeviceInfo)
         {
             // For a device node the deleted directory goes under the matching partition child;
-            // when no child matches, the request is dropped.
+            // when no child matches, the request is dropped. A directory with no parent is a
+            // partition's own root and has no place under a partition node.
+            if (request.Directory.Parent == null) return;
             treeViewItem = request.RootViewItem.Items.FirstOrDefault(i =>
             {
                 return i.TreeNodeInfo is TreeNodePartitionInfoBase partitionInfo1 && partitionInfo1.Device.RootDirectory == request.Directory.Parent;
@@ -277,9 +279,9 @@ public partial class FolderTreeView : TreeView, IFolderTree
 
     internal bool LoadPartitionContents(LoadPartitionContentsRequest request)
     {
-        // A scan of the same location is already held, so the request counts as done and no new
-        // scanner is started.
-        if (_DeviceScanner != null && _DeviceScanner.Request.LocationName == request.LocationName) return true;
+        // A scan of the same location is already running, so the request counts as done and no
+        // new scanner is started.
+        if (_DeviceScanner != null && _DeviceScanner.IsBusy && _DeviceScanner.Request.LocationName == request.LocationName) return true;
 
         // Returns false when the user declines to cancel a running scan; the partition is then
         // left unloaded.
@@ -720,11 +722,6 @@ public partial class FolderTreeView : TreeView, IFolderTree
             if (treeViewItem.TreeNodeInfo is TreeNodeDiskInfo diskInfo)
             {
                 mi.Visibility = IsScanningDevice(diskInfo) ? Visibility.Collapsed : Visibility.Visible;
-                mi.Tag = treeViewItem;
-            }
-            else if (treeViewItem.TreeNodeInfo is TreeNodeVolumeInfo volumeInfo)
-            {
-                mi.Visibility = IsScanningDevice(volumeInfo) ? Visibility.Collapsed : Visibility.Visible;
                 mi.Tag = treeViewItem;
             }
             else

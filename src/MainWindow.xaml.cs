@@ -239,6 +239,7 @@ namespace WinFileSearch
           else if (!visible && ProgressBarContainer.Visibility == Visibility.Visible)
           {
             ProgressBarContainer.Visibility = Visibility.Collapsed;
+            ProgressBar.Tag = null;
           }
           if (((ProgressBar.Tag != null) ? ((double)ProgressBar.Tag) : -1.0) < percentage)
           {

@@ -16,10 +16,10 @@ namespace WinFileSearch.NTFS
     {
         public override IReadOnlyList<LogicalDriveInfo> LogicalDrives { get => Array.Empty<LogicalDriveInfo>(); }
         /// <summary>
-        /// Multiplies total sectors by sectors per cluster, e.g. 1,000,000 sectors at 8 per cluster
-        /// gives 8,000,000.
+        /// Multiplies total sectors by bytes per sector, e.g. 1,000,000 sectors of 512 bytes gives
+        /// 512,000,000.
         /// </summary>
-        public override ulong? Size => BootSector.TotalSectors * BootSector.SectorsPerCluster;
+        public override ulong? Size => BootSector.TotalSectors * BootSector.BytesPerSector;
         /// <summary>
         /// A boot sector with no recorded offset is treated as starting at byte 0.
         /// </summary>

@@ -90,6 +90,14 @@ namespace WinFileSearch.Tests
 		}
 
 		[Fact]
+		public void FoundPartitionSizeIsInBytes()
+		{
+			var partition = BootSector().CreateDeletedPartition(new MemoryPartitionStream(new byte[16 * Sector]), null!);
+
+			Assert.Equal(16UL * Sector, partition.Size);
+		}
+
+		[Fact]
 		public void FileRecordGivesItsAttributesAfterTheFixup()
 		{
 			var header = new FileRecordHeader(0, FileRecord(FileRecordHeaderBase.Flags_InUse), BootSector());
