@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Security.Principal;
 using System.Windows;
 using System.Windows.Threading;
 using WinFileSearch.ViewModels;
@@ -140,6 +143,27 @@ public partial class App : Application, IApplication
 
 	bool IApplication.CanPreviewDeviceContents(LoadDeviceContentsRequest request)
 	{
+		// A raw-disk read needs administrator rights: without them the program starts again
+		// elevated, with the request as its startup argument, and this one closes.
+		if (!new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator))
+		{
+			const int ERROR_CANCELLED = 1223;
+			try
+			{
+				Process.Start(new ProcessStartInfo(Environment.ProcessPath!, request.GetStartupRequest()) { UseShellExecute = true, Verb = "runas" });
+				this.Dispatch(this.Shutdown);
+			}
+			catch (Win32Exception ex) when (ex.NativeErrorCode == ERROR_CANCELLED)
+			{
+				((IApplication)this).ShowMessageBox(WinFileSearch.Properties.Resources.App_Request_Elevate_Access, WinFileSearch.Properties.Resources.MainWindow_Title, MessageBoxButton.OK, MessageBoxImage.Warning);
+			}
+			catch (Exception)
+			{
+				((IApplication)this).ShowMessageBox(WinFileSearch.Properties.Resources.App_Request_Elevate_Access_Failed, WinFileSearch.Properties.Resources.MainWindow_Title, MessageBoxButton.OK, MessageBoxImage.Error);
+			}
+			return false;
+		}
+
 		// Preview queries block the calling thread until the UI thread answers, so calling these
 		// from inside a UI dispatch waiting on that worker would deadlock.
 		return this.Dispatch(() => ((IApplication)this).MainWindow.CanPreviewDeviceContents(request));

@@ -892,7 +892,8 @@ public partial class FolderTreeView : TreeView, IFolderTree
         {
             foreach (FolderTreeViewItem rootItem in Items.Cast<FolderTreeViewItem>())
             {
-                if (rootItem.TreeNodeInfo is TreeNodePartitionInfo rootPartitionInfo && rootPartitionInfo.Device.Path == request.Location)
+                if (rootItem.TreeNodeInfo is TreeNodePartitionInfo rootPartitionInfo && rootPartitionInfo.Device.Path == request.Location
+                    && (request.PartitionOffset ?? rootPartitionInfo.Device.PartitionOffset) == rootPartitionInfo.Device.PartitionOffset)
                 {
                     return rootItem;
                 }
@@ -900,7 +901,8 @@ public partial class FolderTreeView : TreeView, IFolderTree
                 {
                     foreach (FolderTreeViewItem childItem in rootItem.Items.Cast<FolderTreeViewItem>())
                     {
-                        if (childItem.TreeNodeInfo is TreeNodePartitionInfo childPartitionInfo && childPartitionInfo.Device.Path == request.Location)
+                        if (childItem.TreeNodeInfo is TreeNodePartitionInfo childPartitionInfo && childPartitionInfo.Device.Path == request.Location
+                            && (request.PartitionOffset ?? childPartitionInfo.Device.PartitionOffset) == childPartitionInfo.Device.PartitionOffset)
                         {
                             return childItem;
                         }

@@ -33,7 +33,7 @@ namespace WinFileSearch.Requests
 
         public override string GetStartupRequest()
         {
-            return new StartupRequest(_ActionName, Location).ToString();
+            return new StartupRequest(_ActionName, Location) { PartitionOffset = Partition.PartitionOffset }.ToString();
         }
 
         /// <summary>

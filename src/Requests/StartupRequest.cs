@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace WinFileSearch.Requests
 {
@@ -11,6 +12,11 @@ namespace WinFileSearch.Requests
     {
         public string ActionName { get; set; }
         public string Location { get; set; }
+        /// <summary>
+        /// The partition's byte offset on the disk named by Location, for "ScanPartition".
+        /// </summary>
+        [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+        public ulong? PartitionOffset { get; set; }
 
         public StartupRequest()
         {

@@ -17,6 +17,16 @@ namespace WinFileSearch.Tests
 		}
 
 		[Fact]
+		public void PartitionArgumentKeepsItsOffsetAndDiskArgumentHasNone()
+		{
+			var partition = StartupRequest.FromString(new StartupRequest("ScanPartition", @"\\.\PHYSICALDRIVE1") { PartitionOffset = 1048576 }.ToString());
+			var disk = new StartupRequest("ScanDisk", @"\\.\PHYSICALDRIVE1").ToString();
+
+			Assert.Equal(1048576UL, partition.PartitionOffset);
+			Assert.DoesNotContain("PartitionOffset", System.Text.Encoding.UTF8.GetString(System.Convert.FromBase64String(disk)));
+		}
+
+		[Fact]
 		public void ArgumentThatIsNotBase64Throws()
 		{
 			Assert.Throws<FormatException>(() => StartupRequest.FromString("not base64!"));
