@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Web.WebView2.Wpf;
@@ -19,6 +21,12 @@ namespace WinFileSearch
     {
       InitializeComponent();
       HelpTopic = helpTopic;
+
+      // The help page ships beside the program; the type part of a topic ("type: name") names
+      // its section, and no topic shows the top.
+      var page = new UriBuilder(new Uri(Path.Combine(AppContext.BaseDirectory, "Help", "index.html")));
+      if (!string.IsNullOrEmpty(helpTopic)) page.Fragment = helpTopic.Split(':')[0];
+      HelpViewer.Source = page.Uri;
     }
   }
 }
