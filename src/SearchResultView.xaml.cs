@@ -578,7 +578,7 @@ namespace WinFileSearch
                         FilterString = $"!**\\*{dlg.SearchString}*";
                         break;
                     case "FolderNameNotContains":
-                        FilterString = $"!**\\*{dlg.SearchString}\\*";
+                        FilterString = $"!**\\*{dlg.SearchString}*\\";
                         break;
                 }
             }

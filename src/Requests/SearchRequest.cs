@@ -111,22 +111,17 @@ namespace WinFileSearch.Requests
                 return true;
             }
 
+            // A leading "!" inverts the answer; an exclude pattern would drop whole folders whose
+            // names match, not only the files.
+            bool invert = FilterString.StartsWith('!');
             if (_FilterMatcher == null)
             {
                 _FilterMatcher = new Matcher(StringComparison.OrdinalIgnoreCase);
-                if (FilterString.StartsWith('!'))
-                {
-                    _FilterMatcher.AddInclude("**/*");
-                    _FilterMatcher.AddExclude(FilterString[1..].Replace('\\', '/'));
-                }
-                else
-                {
-                    _FilterMatcher.AddInclude(FilterString.Replace('\\', '/'));
-                }
+                _FilterMatcher.AddInclude((invert ? FilterString[1..] : FilterString).Replace('\\', '/'));
             }
 
             string relativePath = path[(path.IndexOf(':') + 1)..].Replace('\\', '/').TrimStart('/');
-            return _FilterMatcher.Match(relativePath).HasMatches;
+            return _FilterMatcher.Match(relativePath).HasMatches != invert;
         }
     }
 }

@@ -33,7 +33,8 @@ namespace WinFileSearch.Tests
 		[InlineData(@"**\*oc*\", @"C:\work\notes.txt", false)]
 		[InlineData(@"!**\*port*", @"C:\a\report.txt", false)]
 		[InlineData(@"!**\*port*", @"C:\a\notes.txt", true)]
-		[InlineData(@"!**\*docs\*", @"C:\mydocs\a.txt", false)]
+		[InlineData(@"!**\*docs*", @"C:\docs\a.txt", true)]
+		[InlineData(@"!**\*docs*\", @"C:\docsarchive\sub\a.txt", false)]
 		[InlineData(@"", @"C:\a\b.txt", true)]
 		public void FilterMatchesThePathForms(string filter, string path, bool expected)
 		{
