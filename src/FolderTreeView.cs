@@ -1272,9 +1272,9 @@ public partial class FolderTreeView : TreeView, IFolderTree
                     TreeNodeNetLocationInfo treeNodeInfo = new TreeNodeNetLocationInfo(netLocationRequest.NetLocationSetting.Path!, rootDirectory);
                     FolderTreeViewItem treeNodeItem = new FolderTreeViewItem(this, treeNodeInfo);
                     Items.Add(treeNodeItem);
+                    e.Result = treeNodeInfo;
                     return treeNodeItem;
                 });
-                e.Result = treeItem.TreeNodeInfo;
             }
             catch (Exception ex)
             {
