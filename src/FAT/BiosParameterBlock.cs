@@ -269,8 +269,10 @@ namespace WinFileSearch.FAT
                         {
                             fat.Add(BitConverter.ToUInt16(buffer, index));
                         }
-                        // Entry 1 is taken as the end-of-chain value instead of a fixed constant.
-                        EndOfClusterChainMark = fat[1];
+                        // Entry 1 is taken as the end-of-chain value instead of a fixed constant,
+                        // with its clean-shutdown and hard-error bits (15, 14) set back, since a
+                        // dirty volume clears them there but not at the chains' ends.
+                        EndOfClusterChainMark = (ushort)(fat[1] | 0xC000);
                         break;
                     }
                     catch
@@ -353,7 +355,7 @@ namespace WinFileSearch.FAT
 
             while (true)
             {
-                if (clusterIndex > Fat.Count)
+                if (clusterIndex >= Fat.Count)
                 {
                     throw new FatException(Resources.InvalidFATClusterIndex);
                 }

@@ -323,8 +323,8 @@ namespace WinFileSearch.FAT
 
         public override uint? GetFat(int index)
         {
-            // Only the low 24 bits are returned, not the 28 that GetNextClusterIndex uses.
-            return new uint?(Fat[index] & 0x00FFFFFFu);
+            // The low 28 bits are returned, as GetNextClusterIndex uses them.
+            return new uint?(Fat[index] & CLUSTER_INDEX_MASK);
         }
 
         public override uint GetRootCluster()
@@ -383,9 +383,10 @@ namespace WinFileSearch.FAT
                         uint entry = BitConverter.ToUInt32(buffer, 4);
                         data.Add(entry);
                         // Entry 1 holds this volume's end-of-chain value, which replaces the
-                        // defaults.
-                        EndOfClusterChainMark = entry & CLUSTER_INDEX_MASK;
-                        EndOfClusterChainMask = entry & END_OF_CLUSTER_CHAIN_MASK;
+                        // defaults; its clean-shutdown and hard-error bits (27, 26) are set back,
+                        // since a dirty volume clears them there but not at the chains' ends.
+                        EndOfClusterChainMark = (entry | 0x0C000000u) & CLUSTER_INDEX_MASK;
+                        EndOfClusterChainMask = (entry | 0x0C000000u) & END_OF_CLUSTER_CHAIN_MASK;
 
                         for (int j = 8; j < buffer.Length; j += 4)
                         {

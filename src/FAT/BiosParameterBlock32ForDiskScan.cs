@@ -93,12 +93,17 @@ namespace WinFileSearch.FAT
                 fats.Add(new List<uint>());
             }
 
-            // Reads at most eight FAT copies, as MAX_FAT_COPY_COUNT allows.
+            // Reads at most eight FAT copies, as MAX_FAT_COPY_COUNT allows. A copy that runs past
+            // the partition ends the reading; the copies read before it are kept.
             for (int i = 0; i < (NumberOfFats > 8 ? 8 : NumberOfFats); ++i)
             {
                 if (length > partitionStream.GetRemainderSize())
                 {
-                    return;
+                    if (i == 0)
+                    {
+                        return;
+                    }
+                    break;
                 }
 
                 var address = partitionStream.CurrentPosition;
@@ -112,11 +117,11 @@ namespace WinFileSearch.FAT
                         
                         var endOfChain = BitConverter.ToUInt32(buffer, 4);
 
-                        // Adopts the end-of-chain value only when it is the first value seen for
-                        // entry 1.
+                        // Adopts the end-of-chain value, with its clean-shutdown and hard-error
+                        // bits set back, only when it is the first value seen for entry 1.
                         if (AddToFats(fats, 1, endOfChain) == 0)
                         {
-                            EndOfClusterChainMark = endOfChain & CLUSTER_INDEX_MASK;
+                            EndOfClusterChainMark = (endOfChain | 0x0C000000u) & CLUSTER_INDEX_MASK;
                         }
 
                         // Each index touches only its own list, so parallel adds do not conflict;

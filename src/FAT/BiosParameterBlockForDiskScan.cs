@@ -36,8 +36,8 @@ namespace WinFileSearch.FAT
                     ulong startPosition = partitionStream.CurrentPosition;
                     try
                     {
-                        // In the FAT16 branch a short read also reaches the break, so only the
-                        // first copy is tried unless reading throws.
+                        // As in the FAT12 branch, the loop stops only after a full read, so a
+                        // short read moves on to the next copy.
                         if (partitionStream.Read(buffer, 0, buffer.Length) == buffer.Length)
                         {
                             fat.Capacity = buffer.Length >> 1;
@@ -45,9 +45,10 @@ namespace WinFileSearch.FAT
                             {
                                 fat.Add(BitConverter.ToUInt16(buffer, index));
                             }
-                            // Taken from entry 1 as in the base class; a table shorter than two
-                            // entries throws here and the next copy is tried.
-                            EndOfClusterChainMark = fat[1];
+                            // Taken from entry 1 as in the base class, flag bits set back; a table
+                            // shorter than two entries throws here and the next copy is tried.
+                            EndOfClusterChainMark = (ushort)(fat[1] | 0xC000);
+                            break;
                         }
                     }
                     catch
@@ -55,7 +56,6 @@ namespace WinFileSearch.FAT
                         partitionStream.Seek(startPosition + Convert.ToUInt64(fatByteSize));
                         continue;
                     }
-                    break;
                 }
             }
             else

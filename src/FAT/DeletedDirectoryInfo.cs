@@ -227,6 +227,14 @@ namespace WinFileSearch.FAT
                         scanner.ReportProgress(
                             loadingProgress.Permillage / 10, //0 - 100
                             new UpdateProgressRequest(loadingProgress.Permillage));
+
+                    // A cancelled scan stops after each entry, and each folder up the tree stops
+                    // in turn.
+                    if (scanner.CancellationPending)
+                    {
+                        e.Cancel = true;
+                        break;
+                    }
                 }
             }
             catch (FatException)

@@ -135,8 +135,8 @@ namespace WinFileSearch.FAT
             if (second > 59)
                 second = 0;
 
-            // Milliseconds
-            int millisecond = CrtTimeTenth * 100;
+            // Milliseconds: the byte counts 10 ms units, 0 to 199, so it adds at most one second
+            int millisecond = CrtTimeTenth * 10;
             if (millisecond >= 1000) {
                 second += millisecond / 1000;
                 millisecond %= 1000;
@@ -221,7 +221,7 @@ namespace WinFileSearch.FAT
                 if (second is < 0 or > 59)
                     return false;
 
-                int millisecond = CrtTimeTenth * 100;
+                int millisecond = CrtTimeTenth * 10;
                 if (millisecond >= 1000) {
                     second += millisecond / 1000;
                     millisecond %= 1000;

@@ -19,11 +19,11 @@ namespace WinFileSearch.FAT
 		bool IClusterOwner.IsUsed => FileAndDirectoryEntry.IsUsed;
 		public bool IsValid { get; set; }
 		/// <summary>
-		/// Bit 0 of the flags means the data is stored contiguously, so the FAT chain is used only
-		/// when that bit is clear. A null stream extension compares as not equal, so the result is
-		/// false.
+		/// Bit 1 of the flags (NoFatChain) means the data is stored contiguously, so the FAT chain
+		/// is used only when that bit is clear. A null stream extension compares as not equal, so
+		/// the result is false.
 		/// </summary>
-		public bool UseFATChain => (StreamExtension?.GeneralSecondaryFlags & 0b00000001) == 0;
+		public bool UseFATChain => (StreamExtension?.GeneralSecondaryFlags & 0b00000010) == 0;
 		public EntrySet(FileAndDirectoryEntry fileAndDirectoryEntry, System.Collections.Generic.IReadOnlyList<FileNameEntry> fileNameEntries, StreamExtensionEntry streamExtension)
 		{
 			FileAndDirectoryEntry = fileAndDirectoryEntry;

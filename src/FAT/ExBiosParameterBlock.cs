@@ -131,8 +131,8 @@ namespace WinFileSearch.FAT
 
         bool? IBiosParameterBlock.ClnShut()
         {
-            // Bit 1 of VolumeFlags is tested here as the clean-shutdown flag.
-            return (VolumeFlags & 0x02) == 0x02;
+            // Bit 1 of VolumeFlags marks the volume dirty, so a clean shutdown has it clear.
+            return (VolumeFlags & 0x02) == 0;
         }
 
         void IBiosParameterBlock.CopyAllClusters(uint firstCluster, ICollection<uint> clusters, BootSector bootSector, IPartitionStream partitionStream, Stream targetStream, ulong fileSize, bool isUsed)
@@ -418,9 +418,9 @@ namespace WinFileSearch.FAT
 
                 for (uint i = fileEntry.FirstCluster; i < fileEntry.FirstCluster + c; i++)
                 {
-                    // Each cluster may belong to only one entry; reuse or a position past
-                    // ClusterCount marks the entry as invalid.
-                    if (i >= ClusterCount || clusters.IsClusterProcessed(fileEntry, i))
+                    // Each cluster may belong to only one entry; reuse or a position past the
+                    // last cluster, ClusterCount + 1, marks the entry as invalid.
+                    if (i >= ClusterCount + 2 || clusters.IsClusterProcessed(fileEntry, i))
                     {
                         return false;
                     }
@@ -560,7 +560,7 @@ namespace WinFileSearch.FAT
                 directoryEntries.TryGetValue("System Volume Information", out var ent1) &&
                 ent0.Count > 0 && ent1.Count > 0)
             {
-                var volumeEntry = ent0.OrderBy(l => l.IsUsed && l.IsValid ? 0 : 1).First() as VolumeLabelEntry;
+                var volumeEntry = ent0.OrderBy(l => l.IsUsed && l.IsValid ? 0 : 1).OfType<VolumeLabelEntry>().FirstOrDefault();
                 if(volumeEntry is not null)
                 {
                     var sysVolInfoEntry = ent1.OrderBy(l => l.IsUsed && l.IsValid ? 0 : 1).First() as EntrySet;

@@ -50,10 +50,9 @@ namespace WinFileSearch.FAT
 				seconds = 0;
 
 			// The increment counts 10 ms steps, so 150 gives 1500 ms, which becomes one extra
-			// second and 500 ms. Exactly 1000 ms is not split and makes the DateTimeOffset
-			// constructor throw, giving the fallback date.
+			// second and 500 ms, and 100 gives one extra second.
 			int milliseconds = System.Convert.ToInt32(Create10msIncrement) * 10;
-			if (milliseconds > 1000)
+			if (milliseconds >= 1000)
 			{
 				seconds += milliseconds / 1000;
 				milliseconds %= 1000;
@@ -68,7 +67,7 @@ namespace WinFileSearch.FAT
 				seconds = 0;
 
 			int milliseconds = System.Convert.ToInt32(LastModified10msIncrement) * 10;
-			if (milliseconds > 1000)
+			if (milliseconds >= 1000)
 			{
 				seconds += milliseconds / 1000;
 				milliseconds %= 1000;
@@ -96,7 +95,7 @@ namespace WinFileSearch.FAT
 					return false;
 
 				int milliseconds = Create10msIncrement * 10;
-				if (milliseconds > 1000)
+				if (milliseconds >= 1000)
 				{
 					seconds += milliseconds / 1000;
 					milliseconds %= 1000;
@@ -131,11 +130,11 @@ namespace WinFileSearch.FAT
 		{
 			try
 			{
-				// Offsets 0..184 map to 184-offset and 185..255 to offset-256, then >>2 turns
-				// quarter hours into whole hours, so 184 gives 0 h and 200 gives -16/4 = -4 h. Any
-				// quarter-hour remainder is dropped.
-				int TZoffset = System.Convert.ToInt32(offset <= 184 ? 184 - offset : offset - 256) >> 2;
-				System.TimeSpan timeSpan = new System.TimeSpan(TZoffset, 0, 0);
+				// Bit 7 marks the offset valid, and bits 0-6 hold a signed count of 15 minutes, so
+				// 0x80 gives UTC and 0xF0 gives -16 * 15 minutes = -4 h. An offset not marked
+				// valid is taken as 0.
+				int TZoffset = (offset & 0x80) == 0 ? 0 : ((sbyte)(offset << 1) >> 1) * 15;
+				System.TimeSpan timeSpan = new System.TimeSpan(0, TZoffset, 0);
 				// Bits 25-31 hold the year since 1980, 21-24 the month, 16-20 the day, 11-15 the
 				// hour and 5-10 the minute.
 				int year = System.Convert.ToInt32(((timeStamp & 0b1111111000000000_0000000000000000) >> 25) + 1980);
@@ -158,8 +157,8 @@ namespace WinFileSearch.FAT
 		{
 			try
 			{
-				int TZoffset = System.Convert.ToInt32(offset <= 184 ? 184 - offset : offset - 256) >> 2;
-				System.TimeSpan timeSpan = new System.TimeSpan(TZoffset, 0, 0);
+				int TZoffset = (offset & 0x80) == 0 ? 0 : ((sbyte)(offset << 1) >> 1) * 15;
+				System.TimeSpan timeSpan = new System.TimeSpan(0, TZoffset, 0);
 				int year = System.Convert.ToInt32(((timeStamp & 0b1111111000000000_0000000000000000) >> 25) + 1980);
 				int month = System.Convert.ToInt32((timeStamp & 0b0000000111100000_0000000000000000) >> 21);
 				int day = System.Convert.ToInt32((timeStamp >> 16) & 0b0000000000011111);
@@ -170,7 +169,8 @@ namespace WinFileSearch.FAT
 				if (minute >= 60)
 					minute = 0;
 				System.DateTimeOffset dateTimeOffset = new System.DateTimeOffset(year, month, day, hour, minute, seconds, milliseconds, timeSpan);
-				return dateTimeOffset.LocalDateTime;
+				// A stamp with no valid offset is shown as it was written.
+				return (offset & 0x80) == 0 ? dateTimeOffset.DateTime : dateTimeOffset.LocalDateTime;
 			}
 			catch
 			{

@@ -28,6 +28,7 @@ namespace WinFileSearch.FAT
             Name = DirectoryEntry.TrimNameString(Encoding.Unicode.GetString(buffer[1..(1 + 10)])
                 + Encoding.Unicode.GetString(buffer[14..(14 + 12)])
                 + Encoding.Unicode.GetString(buffer[28..(28 + 4)]));
+            Order = buffer[0];
             Attribute = buffer[11];
             Type = buffer[12];
             CheckSum = buffer[13];

@@ -162,8 +162,8 @@ internal class RootDeletedDirectoryInfo : IDeletedDirectory
                     scanner.ReportProgress(loadingProgress.Permillage / 10, new AddDeletedDirectoryRequest(scanner.Request, subDirectory, subDirectory.IsInUse));
                 }
 
-                // Cancellation is checked only between directories, so the current subtree always
-                // finishes first.
+                // Cancellation is checked between directories here and after each entry inside
+                // them, so a cancelled subtree stops early.
                 if (scanner.CancellationPending)
                 {
                     e.Cancel = true;

@@ -53,7 +53,7 @@ namespace WinFileSearch.FAT
         bool IDirectoryEntry.IsFile() => false;
 
         /// <summary>
-        /// This entry has no timestamps, so the date members throw.
+        /// This entry has no timestamps, so the date members throw and HasValidDates is false.
         /// </summary>
         DateTime IDirectoryEntry.GetCreateDateTime()
         {
@@ -67,7 +67,7 @@ namespace WinFileSearch.FAT
 
         bool IDirectoryEntry.HasValidDates()
         {
-            throw new NotSupportedException();
+            return false;
         }
 
         DateTime IClusterOwner.GetLastAccessDateTime()

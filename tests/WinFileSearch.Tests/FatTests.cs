@@ -176,6 +176,101 @@ namespace WinFileSearch.Tests
 			Assert.Equal(image.AsSpan(6 * Sector, 600).ToArray(), target.ToArray());
 		}
 
+		/// <summary>
+		/// FAT32, one sector a cluster: 2 reserved sectors, the FAT copies, then cluster 2, the root,
+		/// which holds README.TXT. Entry 1 of the FAT has its clean-shutdown bit cleared.
+		/// </summary>
+		private static (byte[] Image, BootSector BootSector) Fat32Image(int fats, int length)
+		{
+			var image = new byte[length];
+			var s = Fat32BootSector();
+			s[13] = 1; Put16(s, 14, 2); s[16] = (byte)fats; Put32(s, 36, 1);
+			s.CopyTo(image, 0);
+			for (int copy = 0; copy < fats && (2 + copy + 1) * Sector <= length; copy++)
+			{
+				Put32(image, (2 + copy) * Sector, 0x0FFFFFF8); Put32(image, (2 + copy) * Sector + 4, 0x07FFFFFF); Put32(image, (2 + copy) * Sector + 8, 0x0FFFFFFF);
+			}
+			if ((2 + fats + 1) * Sector <= length)
+			{
+				PutText(image, (2 + fats) * Sector, "README  TXT"); image[(2 + fats) * Sector + 11] = 0x20;
+			}
+			return (image, new BootSector(new ReadOnlySpan<byte>(image, 0, Sector)) { PartitionOffset = 0 });
+		}
+
+		[Fact]
+		public void DirtyVolumeChainsStillEndAtTheEndMark()
+		{
+			var (image16, bootSector16) = Fat16Image();
+			Put16(image16, Sector + 2, 0x7FFF); Put16(image16, 2 * Sector + 2, 0x7FFF);
+			var stream16 = new MemoryPartitionStream(image16);
+			var block16 = bootSector16.BiosParameterBlock;
+			stream16.Seek(block16.GetFatOffsetInBytes());
+			block16.ReadFAT(stream16);
+			var progress16 = new LoadingProgress(bootSector16.GetClusterCount(), new Dictionary<uint, IClusterOwner>());
+			var docs = Assert.Single(block16.ReadRootDirectoryEntries(stream16, bootSector16, progress16), e => e.IsDirectory());
+
+			Assert.Contains(block16.ReadDirectoryEntries(stream16, bootSector16, docs, docs.FirstCluster, progress16), e => e.Name == "Long name.txt");
+
+			var (image32, bootSector32) = Fat32Image(1, 8 * Sector);
+			var stream32 = new MemoryPartitionStream(image32);
+			var block32 = bootSector32.BiosParameterBlock;
+			stream32.Seek(block32.GetFatOffsetInBytes());
+			block32.ReadFAT(stream32);
+
+			Assert.Contains(block32.ReadRootDirectoryEntries(stream32, bootSector32, new LoadingProgress(64, new Dictionary<uint, IClusterOwner>())), e => e.Name == "readme.txt");
+		}
+
+		[Fact]
+		public void DiskScanKeepsTheFatCopyReadBeforeACopyThatIsCutOff()
+		{
+			var (image, bootSector) = Fat32Image(2, 3 * Sector + 100);
+			var stream = new MemoryPartitionStream(image);
+			var block = bootSector.BiosParameterBlock.DuplicateForDiskScan();
+			stream.Seek(block.GetFatOffsetInBytes());
+
+			block.ReadFAT(stream);
+
+			Assert.True(block.IsFatValid());
+		}
+
+		[Fact]
+		public void TimestampsTakeTheirHundredthsAndTimeZone()
+		{
+			var record = new byte[32];
+			PutText(record, 0, "A       TXT"); record[11] = 0x20; record[13] = 150;
+			Put16(record, 14, 10 << 11 | 20 << 5 | 29); Put16(record, 16, 44 << 9 | 3 << 5 | 15);
+			Put16(record, 22, 10 << 11 | 20 << 5 | 29); Put16(record, 24, 44 << 9 | 3 << 5 | 15);
+			var entry = new DirectoryEntry(record);
+
+			Assert.Equal(new DateTime(2024, 3, 15, 10, 20, 59, 500), entry.GetCreateDateTime());
+			Assert.True(entry.HasValidDates());
+
+			var exRecord = new byte[32];
+			exRecord[0] = 0x85;
+			uint stamp = 44U << 25 | 3U << 21 | 15U << 16 | 10U << 11 | 20U << 5 | 29U;
+			Put32(exRecord, 8, stamp); Put32(exRecord, 12, stamp); Put32(exRecord, 16, stamp);
+			exRecord[20] = 100; exRecord[21] = 100; exRecord[22] = 0; exRecord[23] = 0x80; exRecord[24] = 0xF0;
+			var exEntry = new FileAndDirectoryEntry(exRecord);
+
+			Assert.Equal(new DateTime(2024, 3, 15, 10, 20, 59), exEntry.GetCreateDateTime());
+			Assert.Equal(new DateTimeOffset(2024, 3, 15, 10, 20, 59, TimeSpan.Zero).LocalDateTime, exEntry.GetLastModifiedDateTime());
+			Assert.Equal(new DateTimeOffset(2024, 3, 15, 10, 20, 0, TimeSpan.FromHours(-4)).LocalDateTime, exEntry.GetLastAccessDateTime());
+			Assert.True(exEntry.HasValidDates());
+		}
+
+		[Fact]
+		public void ExFatFlagsTellACleanVolumeAndAFatChain()
+		{
+			Assert.True(TryGetAtSecondSector(ExFatBootSector(), out var exFat));
+			Assert.True(exFat!.BiosParameterBlock.ClnShut());
+
+			var streamExtension = new byte[32];
+			streamExtension[0] = 0xC0; streamExtension[1] = 0x01;
+			Assert.True(new EntrySet(new FileAndDirectoryEntry(new byte[32]), [], new StreamExtensionEntry(streamExtension)).UseFATChain);
+			streamExtension[1] = 0x03;
+			Assert.False(new EntrySet(new FileAndDirectoryEntry(new byte[32]), [], new StreamExtensionEntry(streamExtension)).UseFATChain);
+		}
+
 		private static DirectoryEntry Entry(bool isUsed) => new(new byte[32], [], isUsed);
 
 		[Fact]
