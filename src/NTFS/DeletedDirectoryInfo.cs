@@ -172,15 +172,15 @@ namespace WinFileSearch.NTFS
                     // can be claimed; each such child is bound to at most one number.
                     if ((dir.ReferenceNumber == 0) && !_DeletedDirectories.Values.Contains(dir))
                     {
-                        // With a time window, the match is cached only if the child was created no
-                        // later than minTime and last written no earlier than maxTime; the first
-                        // unclaimed child is returned even when it falls outside the window.
+                        // With a time window, a child matches only if it was created no later than
+                        // minTime and last written no earlier than maxTime; a child outside the
+                        // window is passed over.
                         if (dir.DirectoryEntryName?.CreationTime <= minTime.Value &&
                             dir.DirectoryEntryName?.LastWriteTime >= maxTime.Value)
                         {
                             _DeletedDirectories.Add(referenceNumber, dir);
+                            return dir;
                         }
-                        return dir;
                     }
                 }
 

@@ -37,7 +37,7 @@ namespace WinFileSearch.NTFS
             var fileRecordSize = this.BootSector.GetFileRecordSize();
             // VCN of the record: with 1024-byte records and 4096-byte clusters, record 10 falls in
             // VCN 2.
-            var vcn = (Convert.ToUInt32(recordIndex) * fileRecordSize) / clusterSize;
+            var vcn = (Convert.ToUInt64(recordIndex) * fileRecordSize) / clusterSize;
             foreach (var attr in this.GetDataAttributes())
             {
                 if (attr is NonResidentAttribute nrAttr && nrAttr.IsInRange(vcn))
@@ -89,7 +89,7 @@ namespace WinFileSearch.NTFS
 
             uint clusterSize = this.BootSector.GetClusterSize();
             uint fileRecordSize = this.BootSector.GetFileRecordSize();
-            uint byteOffset = Convert.ToUInt32(recordIndex) * fileRecordSize;
+            ulong byteOffset = Convert.ToUInt64(recordIndex) * fileRecordSize;
             ulong vcn = byteOffset / clusterSize;
 
             foreach (var attr in this.GetDataAttributes())
@@ -105,7 +105,7 @@ namespace WinFileSearch.NTFS
                     if (fileRecordSize >= clusterSize)
                         Array.Copy(buffer, 0, b, 0, fileRecordSize);
                     else
-                        Array.Copy(buffer, byteOffset % clusterSize, b, 0, fileRecordSize);
+                        Array.Copy(buffer, (long)(byteOffset % clusterSize), b, 0, fileRecordSize);
                     return new FileRecordHeaderBase(b, this.BootSector);
                 }
             }
@@ -115,12 +115,12 @@ namespace WinFileSearch.NTFS
         internal void SetAreFileRecordsInUse(IEnumerable<FileRecordHeaderBase> fileRecordHeaders, IPartitionStream partitionStream)
         {
 
-            // The MFT bitmap has one bit per record; bit n - 1 is read for sequence number n.
+            // The MFT bitmap has one bit per record; bit n is read for record number n.
             var bitmapAttr = this.GetBitmapAttribute();
             var buffer = this.GetAttributeValues(partitionStream, bitmapAttr);
 
             foreach (var item in fileRecordHeaders)
-                item.IsInUse = AttributeBitmap.Bitset(buffer, item.SequenceNumber - 1);
+                item.IsInUse = AttributeBitmap.Bitset(buffer, Convert.ToInt32(item.MFTRecordNumber));
         }
 
         internal void SetIsFileRecordInUse(FileRecordHeader fileRecordHeader, IPartitionStream partitionStream)
@@ -128,7 +128,7 @@ namespace WinFileSearch.NTFS
             var bitmapAttr = this.GetBitmapAttribute();
             var buffer = this.GetAttributeValues(partitionStream, bitmapAttr);
 
-            fileRecordHeader.IsInUse = AttributeBitmap.Bitset(buffer, fileRecordHeader.SequenceNumber - 1);
+            fileRecordHeader.IsInUse = AttributeBitmap.Bitset(buffer, Convert.ToInt32(fileRecordHeader.MFTRecordNumber));
         }
     }
 

@@ -66,8 +66,8 @@ namespace WinFileSearch.NTFS
                 throw new ArgumentException(Properties.Resources.UnexpectedPartitionError, nameof(deletedFile));
             }
 
-            // Errors inside this block, including the argument checks, are logged and not
-            // rethrown, so a failed copy can leave the target stream partly written.
+            // Errors inside this block, including the argument checks, are logged and rethrown,
+            // so the caller reports a failed copy.
             try {
                 if (deletedFileInfo.FileHeader is null) {
                     throw new ArgumentException(Properties.Resources.InvalidNTFSFileHeader, nameof(deletedFile));
@@ -84,6 +84,7 @@ namespace WinFileSearch.NTFS
             }
             catch (Exception ex) {
                 App.Current.AddLogEntry(new LogEntry(ex.Message, LogLevel.Error) { Tag = this.GetDisplayName() });
+                throw;
             }
         }
 
@@ -324,7 +325,7 @@ namespace WinFileSearch.NTFS
 
                 // The first pass covers 0 to 500. For example, with index 2000 and i = 999: 1000 *
                 // 1000 / 2000 / 2 = 250, which is shown as 25%.
-                var progressPercent = (i + 1) * 1000 / index / 2;
+                var progressPercent = (int)((i + 1L) * 1000 / index / 2);
 
                 try {
                     var fileRecordMetadata = mft.ReadFileRecord(i, partitionStream);
@@ -369,7 +370,7 @@ namespace WinFileSearch.NTFS
                 // The second pass adds 500 and still divides by the MFT record count, not by the
                 // converted count. For example, with index 2000 and fileIndex 999: 500 + 250 =
                 // 750.
-                var progressPercent = 500 + ((fileIndex + 1) * 1000 / index / 2);
+                var progressPercent = 500 + (int)((fileIndex + 1L) * 1000 / index / 2);
 
                 try {
                     var fileHeader = convertedFileRecordHeaders[fileIndex];
@@ -870,10 +871,10 @@ namespace WinFileSearch.NTFS
                 uint sectorOffset = (uint)i * bytesPerSector;
                 // Each sector is tested for a record signature in its first four bytes.
                 if (BitConverter.ToUInt32(new ReadOnlySpan<byte>(clustersBuffer, (int)sectorOffset, 4)) == 0x454C4946) {
-                    // A record that fits inside the buffer is copied from it. One that reaches the
-                    // end is read again from the stream after the parallel loop, because that read
-                    // has to move the shared stream.
-                    if ((sectorOffset + bytesPerFileRecord) < clustersBuffer.Length) {
+                    // A record that fits inside the data read is copied from the buffer. One that
+                    // reaches its end is read again from the stream after the parallel loop,
+                    // because that read has to move the shared stream.
+                    if ((sectorOffset + bytesPerFileRecord) < sectorCountRead * bytesPerSector) {
                         BuildFileRecord(this.BootSector, clustersBuffer, currentPosition, bytesPerFileRecord, fileHeaders, sectorOffset);
                     }
                     else {

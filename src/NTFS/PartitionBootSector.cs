@@ -189,10 +189,9 @@ namespace WinFileSearch.NTFS
 
             partitionStream.Seek(mftStartSector * this.BytesPerSector);
 
-            // A short read returns null rather than throwing, so CreateDeletedPartition gets null
-            // from the first attempt without trying the mirror.
+            // A short read throws, so CreateDeletedPartition goes on to the mirror.
             if (partitionStream.Read(buffer, 0, buffer.Length) != buffer.Length)
-                return null;
+                throw new MasterFileTableException(Resources.MissingMFT);
 
             return new MasterFileTable(buffer, this);
         }

@@ -154,6 +154,42 @@ namespace WinFileSearch.Tests
 			}
 		}
 
+		/// <summary>
+		/// The record of FileRecord, numbered 64, with a $BITMAP in which only bit 64 is set.
+		/// </summary>
+		private static byte[] MftRecord()
+		{
+			var record = FileRecord(FileRecordHeaderBase.Flags_InUse);
+			var bitmap = new byte[9];
+			bitmap[8] = 0x01;
+			Put32(record, PutResident(record, 0x138, 0xB0, bitmap), 0xFFFFFFFF);
+			return record;
+		}
+
+		[Fact]
+		public void MftBitmapMarksARecordByItsNumber()
+		{
+			var mft = new MasterFileTable(MftRecord(), BootSector());
+			var header = new FileRecordHeader(0, FileRecord(0), BootSector());
+
+			mft.SetIsFileRecordInUse(header, null!);
+
+			Assert.True(header.IsInUse);
+		}
+
+		[Fact]
+		public void MftMirrorIsReadWhenThePrimaryIsCutShort()
+		{
+			var sector = BootSectorBytes();
+			Put64(sector, 48, 100);
+			var partition = new byte[16 * Sector];
+			MftRecord().CopyTo(partition, 8 * Sector);
+
+			var found = new PartitionBootSector(sector).CreateDeletedPartition(new MemoryPartitionStream(partition), null!);
+
+			Assert.NotNull(found.MFT);
+		}
+
 		private static byte[] IndexEntries(params (string Name, ulong Reference, uint Attributes)[] files)
 		{
 			var entries = new List<byte>();
@@ -201,6 +237,19 @@ namespace WinFileSearch.Tests
 
 			record[1022] = 0;
 			Assert.Throws<InvalidDirectoryIndexException>(() => new AttributeIndexAllocation(record));
+		}
+
+		[Fact]
+		public void UnresolvedParentIsTheChildWithinTheTimeWindow()
+		{
+			var entries = IndexEntries(("a", 0, 0x10000000), ("b", 0, 0x10000000));
+			Put64(entries, 16 + 0x08, 133000000000000005);
+			var rootName = new AttributeFileName(FileName(".", RootReference, 0x10000000));
+			var root = new RootDeletedDirectoryInfo(null!, null!, rootName, new AttributeIndexRoot(new byte[16].Concat(Node(entries, 0)).ToArray()), [], false);
+
+			var parent = root.FindDeletedDirectory(99, 133000000000000000, 133000000000000001);
+
+			Assert.Equal("b", parent!.DirectoryEntryName.Name);
 		}
 	}
 }
