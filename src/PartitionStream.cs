@@ -119,8 +119,9 @@ internal class PartitionStream : DeviceStream, IPartitionStream
     }
 
     /// <summary>
-    /// Returns a position relative to the partition, clamped to its last byte. PartitionSize is the
-    /// bound when known, otherwise the device length.
+    /// Returns a position relative to the partition, clamped to its end. PartitionSize is the
+    /// bound when known, otherwise the device length; a device length of 0 is unknown and sets no
+    /// bound.
     /// </summary>
     protected override ulong CalculatePosition(long offset, SeekOrigin origin)
     {
@@ -134,16 +135,16 @@ internal class PartitionStream : DeviceStream, IPartitionStream
                         ulong newPosition = this._Position + (ulong)offset;
                         if (this.PartitionSize.HasValue)
                         {
-                            if (newPosition >= this.PartitionSize.Value)
+                            if (newPosition > this.PartitionSize.Value)
                             {
-                                // Clamps to the last byte, not one past it. With a size of 100, a
-                                // target of 150 becomes 99.
-                                newPosition = this.PartitionSize.Value - 1;
+                                // Clamps to the end, where a read gives nothing. With a size of
+                                // 100, a target of 150 becomes 100.
+                                newPosition = this.PartitionSize.Value;
                             }
                         }
-                        else if (this.PartitionOffset + newPosition >= this._Length)
+                        else if (this._Length != 0 && this.PartitionOffset + newPosition > this._Length)
                         {
-                            newPosition = this._Length - this.PartitionOffset - 1;
+                            newPosition = this._Length - this.PartitionOffset;
                         }
 
                         return newPosition;
@@ -190,16 +191,16 @@ internal class PartitionStream : DeviceStream, IPartitionStream
                     var newPosition = (ulong)offset;
                     if (this.PartitionSize.HasValue)
                     {
-                        if (newPosition >= this.PartitionSize.Value)
+                        if (newPosition > this.PartitionSize.Value)
                         {
-                            newPosition = this.PartitionSize.Value - 1;
+                            newPosition = this.PartitionSize.Value;
                         }
                     }
                     else
                     {
-                        if (this.PartitionOffset + newPosition >= this._Length)
+                        if (this._Length != 0 && this.PartitionOffset + newPosition > this._Length)
                         {
-                            newPosition = this._Length - this.PartitionOffset - 1;
+                            newPosition = this._Length - this.PartitionOffset;
                         }
                     }
 

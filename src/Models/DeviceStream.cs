@@ -280,9 +280,8 @@ namespace WinFileSearch.Models
 
             if (Read(buffer, 0, 1) != 1)
             {
-                // A short read is turned into an exception from the last Win32 error.
-                // Stream.ReadByte would otherwise return -1.
-                Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
+                // Nothing left to read, as at the end of the device.
+                return -1;
             }
 
             return buffer[0];
@@ -361,14 +360,15 @@ namespace WinFileSearch.Models
 
         public override void Close()
         {
+            // Dispose unlocks the volume while the handle is still open, then closes it.
+            base.Close();
             _DeviceHandle.Close();
             _DeviceHandle.Dispose();
-            base.Close();
         }
 
         /// <summary>
-        /// Clamps the result to the range 0 to _Length-1. With _Length 0, _Length-1 wraps around to
-        /// ulong.MaxValue.
+        /// Clamps the result to the range 0 to _Length, so a position at the end reads nothing. A
+        /// _Length of 0 is unknown and sets no upper bound.
         /// </summary>
         protected virtual ulong CalculatePosition(long offset, SeekOrigin origin)
         {
@@ -380,9 +380,9 @@ namespace WinFileSearch.Models
                     if (offset > 0)
                     {
                         newPos = _Position + (ulong)offset;
-                        if (newPos >= _Length)
+                        if (_Length != 0 && newPos > _Length)
                         {
-                            newPos = _Length - 1;
+                            newPos = _Length;
                         }
                     }
                     else
@@ -423,9 +423,9 @@ namespace WinFileSearch.Models
                 default:
                     // SeekOrigin.Begin
                     newPos = (ulong)offset;
-                    if (newPos >= _Length)
+                    if (_Length != 0 && newPos > _Length)
                     {
-                        newPos = _Length - 1;
+                        newPos = _Length;
                     }
                     break;
             }
@@ -545,8 +545,8 @@ namespace WinFileSearch.Models
                 }
 
                 long actualFilePos3;
-                // Checks that the partition start can be reached. This leaves the OS file pointer
-                // at the partition offset, not at the restored position.
+                // Checks that the partition start can be reached, then puts the OS file pointer
+                // back at the restored position.
                 if (!Win32.SetFilePointerEx(_DeviceHandle, (long)deviceStreamSegment.PartitionOffset, out actualFilePos3, 0))
                 {
                     Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
@@ -556,6 +556,7 @@ namespace WinFileSearch.Models
                 {
                     throw new ArgumentException("Invalid partition offset.", nameof(deviceStreamSegment));
                 }
+                Seek(restorePosition);
 
             }
         }

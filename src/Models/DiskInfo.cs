@@ -34,10 +34,7 @@ namespace WinFileSearch.Models
       internal bool? ConfigManagerUserConfig => (bool?)DiskDrive.Properties["ConfigManagerUserConfig"].Value;
       internal string CreationClassName => (string)DiskDrive.Properties["CreationClassName"].Value;
       internal UInt64? DefaultBlockSize => (UInt64?)DiskDrive.Properties["DefaultBlockSize"].Value;
-      /// <summary>
-      /// This reads the device id and not the description text.
-      /// </summary>
-      internal string Description => (string)DiskDrive.Properties["DeviceId"].Value;
+      internal string Description => (string)DiskDrive.Properties["Description"].Value;
       internal string DeviceID => (string)DiskDrive.Properties["DeviceID"].Value;
       internal bool? Dynamic { get; set; }
 
@@ -46,7 +43,7 @@ namespace WinFileSearch.Models
       internal string ErrorMethodology => (string)DiskDrive.Properties["ErrorMethodology"].Value;
       internal string FirmwareRevision => (string)DiskDrive.Properties["FirmwareRevision"].Value;
       internal UInt32? Index => (UInt32?)DiskDrive.Properties["Index"].Value;
-      internal DateTime? InstallDate => (DateTime?)DiskDrive.Properties["InstallDate"].Value;
+      internal DateTime? InstallDate => DiskDrive.Properties["InstallDate"].Value is string date ? ManagementDateTimeConverter.ToDateTime(date) : null;
       internal string InterfaceType => (string)DiskDrive.Properties["InterfaceType"].Value;
       internal UInt32? LastErrorCode => (UInt32?)DiskDrive.Properties["LastErrorCode"].Value;
       /// <summary>
@@ -65,7 +62,7 @@ namespace WinFileSearch.Models
       internal UInt32? NumberOfMediaSupported => (UInt32?)DiskDrive.Properties["NumberOfMediaSupported"].Value;
       internal UInt32? Partitions => (UInt32?)DiskDrive.Properties["Partitions"].Value;
       internal string PNPDeviceID => (string)DiskDrive.Properties["PNPDeviceID"].Value;
-      internal UInt16? PowerManagementCapabilities => (UInt16?)DiskDrive.Properties["PowerManagementCapabilities"].Value;
+      internal IReadOnlyCollection<UInt16> PowerManagementCapabilities => (UInt16[])DiskDrive.Properties["PowerManagementCapabilities"].Value;
       internal bool? PowerManagementSupported => (bool?)DiskDrive.Properties["PowerManagementSupported"].Value;
       internal UInt32? SCSIBus => (UInt32?)DiskDrive.Properties["SCSIBus"].Value;
       internal UInt16? SCSILogicalUnit => (UInt16?)DiskDrive.Properties["SCSILogicalUnit"].Value;

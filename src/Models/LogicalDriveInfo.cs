@@ -29,7 +29,7 @@ namespace WinFileSearch.Models
 		public String ErrorMethodology => (String) LogicalDrive.Properties["ErrorMethodology"].Value;
 		public String FileSystem => (String) LogicalDrive.Properties["FileSystem"].Value;
 		public UInt64? FreeSpace => (UInt64?) LogicalDrive.Properties["FreeSpace"].Value;
-		public DateTime? InstallDate => (DateTime?) LogicalDrive.Properties["InstallDate"].Value;
+		public DateTime? InstallDate => LogicalDrive.Properties["InstallDate"].Value is string date ? ManagementDateTimeConverter.ToDateTime(date) : null;
 		public UInt32? LastErrorCode => (UInt32?) LogicalDrive.Properties["LastErrorCode"].Value;
 		public UInt32? MaximumComponentLength => (UInt32?) LogicalDrive.Properties["MaximumComponentLength"].Value;
 		public UInt32? MediaType => (UInt32?) LogicalDrive.Properties["MediaType"].Value;

@@ -100,9 +100,9 @@ namespace WinFileSearch.Models
             get { return (string)PhysicalDisk.Properties["PhysicalLocation"].Value; }
         }
 
-        public ushort? VirtualDiskFootprint
+        public ulong? VirtualDiskFootprint
         {
-            get { return (ushort?)PhysicalDisk.Properties["VirtualDiskFootprint"].Value; }
+            get { return (ulong?)PhysicalDisk.Properties["VirtualDiskFootprint"].Value; }
         }
 
 

@@ -175,14 +175,14 @@ namespace WinFileSearch.Models
         }
 
         /// <summary>
-        /// Dates at or before this moment count as unset, close to the FILETIME epoch of
-        /// 1601-01-01.
+        /// Dates at or before the FILETIME epoch of 1601-01-01 UTC count as unset; the local time
+        /// is compared in UTC, so the time zone does not matter.
         /// </summary>
-        private readonly static DateTime _MinFileDateTime = new DateTime(1600, 12, 31, 23, 59, 59);
+        private readonly static DateTime _MinFileDateTime = new DateTime(1601, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
         private static bool IsDateTimeValid(DateTime dateTime)
         {
-            return dateTime > _MinFileDateTime;
+            return dateTime.ToUniversalTime() > _MinFileDateTime;
         }
 
     }

@@ -106,7 +106,7 @@ namespace WinFileSearch.Models
         }
 
         public DateTime? InstallDate  {
-            get { return (DateTime?)Volume.Properties["InstallDate"].Value; }
+            get { return Volume.Properties["InstallDate"].Value is string date ? ManagementDateTimeConverter.ToDateTime(date) : null; }
         }
 
         public String Label           {

@@ -51,7 +51,7 @@ namespace WinFileSearch.Models
         public string ErrorMethodology => (string)Partition["ErrorMethodology"];
         public uint? HiddenSectors => (uint?)Partition["HiddenSectors"];
         public uint? Index => (uint?)Partition["Index"];
-        public DateTime? InstallDate => (DateTime?)Partition["InstallDate"];
+        public DateTime? InstallDate => Partition["InstallDate"] is string date ? ManagementDateTimeConverter.ToDateTime(date) : null;
         public uint? LastErrorCode => (uint?)Partition["LastErrorCode"];
         public string Name => (string)Partition["Name"];
         public ulong? NumberOfBlocks => (ulong?)Partition["NumberOfBlocks"];
