@@ -41,7 +41,8 @@ namespace WinFileSearch {
               stream.Initialize(new InteropServicesStream(_FileStream), 0);
             }
             catch {
-              return;
+              // The outer handler closes the window and logs the error.
+              throw;
             }
           }
         }

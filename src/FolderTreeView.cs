@@ -874,10 +874,14 @@ public partial class FolderTreeView : TreeView, IFolderTree
         // being a BackgroundWorker.
         _TreeLoaders = treeLoaders.Cast<BackgroundWorker>().ToList();
 
-        // if the app was launched with a request, then initialize the hierarchy in the tree
+        // if the app was launched with a request, then initialize the hierarchy in the tree; with
+        // no loader to complete, the tree is enabled here
         if (_TreeLoaders.Count == 0)
         {
             CheckStartupRequest();
+            IsEnabled = true;
+            Mouse.OverrideCursor = null;
+            OnLoadDataCompleted?.Invoke();
             App.Current.SetStatusText(Properties.Resources.Ready);
         }
         for (int i = 0; i < treeLoaders.Count; ++i)

@@ -183,13 +183,12 @@ namespace WinFileSearch {
 
     /// <summary>
     /// Recounts the entries that pass the filters and returns to page 1. For example, 250 matching
-    /// entries give (250 + 99) / 100 = 3 pages.
+    /// entries give (250 + 99) / 100 = 3 pages, and none give the one empty page.
     /// </summary>
     private void RefreshBtn_Click(object sender, RoutedEventArgs e) {
       //  Расчет количества необходимых страниц с логом
-      PageCount = Convert.ToUInt32((AllLogEntries.Count(c => !c.IsExcluded(SearchString, StartTime, EndTime)) + this.PageSize - 1) / this.PageSize);
+      PageCount = Math.Max(1U, Convert.ToUInt32((AllLogEntries.Count(c => !c.IsExcluded(SearchString, StartTime, EndTime)) + this.PageSize - 1) / this.PageSize));
 
-      // With no matching entries the count is 0, and neither branch changes the pager row.
       if (PageCount == 1) {
         if (PagerRow.Height.Value > 0) PagerRow.Height = new GridLength(0);
       }
@@ -200,7 +199,11 @@ namespace WinFileSearch {
       _LogEntriesSource.Clear();
       //  Сброс на первую страницу
       if (CurrentPageNumber != 1) { CurrentPageNumber = 1; }
-      else ReinitPage(1);
+      else {
+        // Staying on page 1 runs no page change, so the pager buttons follow the new count here.
+        NextPageBtn.IsEnabled = LastPageBtn.IsEnabled = 1 < PageCount;
+        ReinitPage(1);
+      }
     }
 
     protected void NotifyPropertyChanged([CallerMemberName] string? propertyName = null) {

@@ -123,8 +123,9 @@ namespace WinFileSearch
 
         public void PostShowMessage()
         {
-            IntPtr hwnd = new WindowInteropHelper(this).Handle;
-            // Unlike closing, this posts even when the handle is still zero.
+            // A window never shown gets its handle, and with it the hook, here, so the message
+            // reaches WndProc.
+            IntPtr hwnd = new WindowInteropHelper(this).EnsureHandle();
             Win32.PostMessage(hwnd, WM_SHOW_CHILD_WINDOW, IntPtr.Zero, IntPtr.Zero);
         }
         #endregion

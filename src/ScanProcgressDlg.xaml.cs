@@ -56,8 +56,8 @@ namespace WinFileSearch
             if (App.Current.StopDeviceScan())
             {
                 IsClosing = true;
-                Close();
                 PromptOnClosing = false;
+                Close();
             }
         }
 

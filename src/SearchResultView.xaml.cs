@@ -881,7 +881,13 @@ namespace WinFileSearch
         /// <param name="e"></param>
         private void FileSearchRunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            if (!e.Cancelled)
+            if (e.Error != null)
+            {
+                App.Current.ShowMessageBox(e.Error.Message,
+                    Properties.Resources.SearchResultView_MsgBoxTitle,
+                    MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            else if (!e.Cancelled)
             {
                 if (AllFileListItems.Count == 0)
                 {
@@ -950,6 +956,12 @@ namespace WinFileSearch
                 {
                     this._FileListItemsSource.Add(fileListItem);
                 }
+            }
+            else if (this.AllFileListItems.Count > this.PageCount * PageSize)
+            {
+                // On an earlier page the count still grows, so the pages of new results stay
+                // reachable.
+                this.PageCount++;
             }
         }
 

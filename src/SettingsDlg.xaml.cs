@@ -55,10 +55,11 @@ namespace WinFileSearch
         {
 
             // If any row still has a validation error, nothing is applied and the dialog stays
-            // open. ContainerFromIndex returns null for a row that has no container.
+            // open. ContainerFromIndex returns null for a row that has no container, which is
+            // skipped.
             for (int Idx = 0; Idx < NetLocationSettings.Count; Idx++)
             {
-                if (Validation.GetHasError((DataGridRow)NetworkLocations.ItemContainerGenerator.ContainerFromIndex(Idx)))
+                if (NetworkLocations.ItemContainerGenerator.ContainerFromIndex(Idx) is DataGridRow row && Validation.GetHasError(row))
                 {
                     return;
                 }
@@ -106,8 +107,8 @@ namespace WinFileSearch
                 }
             }
 
-            // Paths are matched without regard to case. A match only copies the notes, and a path
-            // differing only in case is reported as modified.
+            // Paths are matched without regard to case. A match copies the notes, and a path
+            // differing only in case takes the new case and is reported as modified.
             foreach (var newLocation in NetLocationSettings)
             {
                 var currentLocation = settings.NetworkLocations.FirstOrDefault(l => string.Compare(l.Path, newLocation.Path, true) == 0);
@@ -118,6 +119,7 @@ namespace WinFileSearch
 
                     if (currentLocation.Path != newLocation.Path)
                     {
+                        currentLocation.Path = newLocation.Path;
                         updateFolderTreesRequest.ModifiedNetLocations.Add(currentLocation);
                     }
 
@@ -130,8 +132,8 @@ namespace WinFileSearch
                 }
             }
 
-            // This check is case-sensitive, unlike the matching above. A path whose case changed
-            // counts as both modified and deleted.
+            // This check is case-sensitive, unlike the matching above; a path whose case changed
+            // already took the new case there, so it is not deleted.
             foreach (var currentLocation in settings.NetworkLocations)
             {
                 if (!NetLocationSettings.Any(s => s.Path == currentLocation.Path))

@@ -85,8 +85,8 @@ namespace WinFileSearch.Components
 
 		/// <summary>
 		/// A partition clears only itself and returns; any other node clears its direct partition
-		/// children. Items are emptied before the partition clears its results, and the icon
-		/// refresh runs afterwards.
+		/// children. Items are emptied before the partition clears its results, and the cleared
+		/// node's icons are refreshed afterwards.
 		/// </summary>
 		public void ClearScanResults()
 		{
@@ -106,7 +106,7 @@ namespace WinFileSearch.Components
 				{
 					item.Items.Clear();
 					itemPartition.ClearScanResults();
-					OnContentUpdated( itemPartition, EventArgs.Empty );
+					item.OnContentUpdated( itemPartition, EventArgs.Empty );
 				}
 			}
 		}
