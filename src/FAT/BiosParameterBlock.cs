@@ -18,6 +18,11 @@ namespace WinFileSearch.FAT
         public const ulong SYSTEMID_FAT12 = 0x20202032_31544146UL;
         public const ulong SYSTEMID_FAT16 = 0x20202036_31544146UL;
         public const ushort FreeClusterMark = 0;
+        /// <summary>
+        /// The clean-shutdown and hard-error bits (15, 14) of FAT16 entry 1; a dirty volume clears
+        /// them there but not at the chains' ends.
+        /// </summary>
+        protected const ushort CLEAN_SHUTDOWN_AND_HARD_ERROR_BITS = 0xC000;
 
         /// <summary>
         /// Replaced by the second table entry once a table has been read; until then a chain ends
@@ -270,9 +275,8 @@ namespace WinFileSearch.FAT
                             fat.Add(BitConverter.ToUInt16(buffer, index));
                         }
                         // Entry 1 is taken as the end-of-chain value instead of a fixed constant,
-                        // with its clean-shutdown and hard-error bits (15, 14) set back, since a
-                        // dirty volume clears them there but not at the chains' ends.
-                        EndOfClusterChainMark = (ushort)(fat[1] | 0xC000);
+                        // with its clean-shutdown and hard-error bits set back.
+                        EndOfClusterChainMark = (ushort)(fat[1] | CLEAN_SHUTDOWN_AND_HARD_ERROR_BITS);
                         break;
                     }
                     catch

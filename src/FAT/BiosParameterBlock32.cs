@@ -41,6 +41,11 @@ namespace WinFileSearch.FAT
         /// well as the full mark.
         /// </summary>
         private const int END_OF_CLUSTER_CHAIN_MASK = 0x0FFFFFF8;
+        /// <summary>
+        /// The clean-shutdown and hard-error bits (27, 26) of FAT entry 1; a dirty volume clears
+        /// them there but not at the chains' ends.
+        /// </summary>
+        protected const uint CLEAN_SHUTDOWN_AND_HARD_ERROR_BITS = 0x0C000000;
 
         public const uint BGBPB_F_ActiveFATMsk = 0x0F;
 
@@ -383,10 +388,10 @@ namespace WinFileSearch.FAT
                         uint entry = BitConverter.ToUInt32(buffer, 4);
                         data.Add(entry);
                         // Entry 1 holds this volume's end-of-chain value, which replaces the
-                        // defaults; its clean-shutdown and hard-error bits (27, 26) are set back,
-                        // since a dirty volume clears them there but not at the chains' ends.
-                        EndOfClusterChainMark = (entry | 0x0C000000u) & CLUSTER_INDEX_MASK;
-                        EndOfClusterChainMask = (entry | 0x0C000000u) & END_OF_CLUSTER_CHAIN_MASK;
+                        // defaults; its clean-shutdown and hard-error bits are set back.
+                        uint endOfChain = entry | CLEAN_SHUTDOWN_AND_HARD_ERROR_BITS;
+                        EndOfClusterChainMark = endOfChain & CLUSTER_INDEX_MASK;
+                        EndOfClusterChainMask = endOfChain & END_OF_CLUSTER_CHAIN_MASK;
 
                         for (int j = 8; j < buffer.Length; j += 4)
                         {

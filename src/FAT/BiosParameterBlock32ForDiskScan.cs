@@ -121,7 +121,7 @@ namespace WinFileSearch.FAT
                         // bits set back, only when it is the first value seen for entry 1.
                         if (AddToFats(fats, 1, endOfChain) == 0)
                         {
-                            EndOfClusterChainMark = (endOfChain | 0x0C000000u) & CLUSTER_INDEX_MASK;
+                            EndOfClusterChainMark = (endOfChain | CLEAN_SHUTDOWN_AND_HARD_ERROR_BITS) & CLUSTER_INDEX_MASK;
                         }
 
                         // Each index touches only its own list, so parallel adds do not conflict;

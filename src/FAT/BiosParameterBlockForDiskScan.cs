@@ -47,7 +47,7 @@ namespace WinFileSearch.FAT
                             }
                             // Taken from entry 1 as in the base class, flag bits set back; a table
                             // shorter than two entries throws here and the next copy is tried.
-                            EndOfClusterChainMark = (ushort)(fat[1] | 0xC000);
+                            EndOfClusterChainMark = (ushort)(fat[1] | CLEAN_SHUTDOWN_AND_HARD_ERROR_BITS);
                             break;
                         }
                     }

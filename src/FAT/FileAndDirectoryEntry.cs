@@ -126,15 +126,21 @@ namespace WinFileSearch.FAT
 		}
 		public bool IsUsed => (EntryType & 0b10000000) != 0;
 
+		/// <summary>
+		/// Bit 7 marks the offset valid, and bits 0-6 hold a signed count of 15 minutes, so 0x80
+		/// gives UTC and 0xF0 gives -16 * 15 minutes = -4 h. An offset not marked valid is taken
+		/// as 0.
+		/// </summary>
+		private static System.TimeSpan ToUtcOffset(byte offset)
+		{
+			int TZoffset = (offset & 0x80) == 0 ? 0 : ((sbyte)(offset << 1) >> 1) * 15;
+			return new System.TimeSpan(0, TZoffset, 0);
+		}
 		private static bool IsValidDateTime(uint timeStamp, int seconds, int milliseconds, byte offset)
 		{
 			try
 			{
-				// Bit 7 marks the offset valid, and bits 0-6 hold a signed count of 15 minutes, so
-				// 0x80 gives UTC and 0xF0 gives -16 * 15 minutes = -4 h. An offset not marked
-				// valid is taken as 0.
-				int TZoffset = (offset & 0x80) == 0 ? 0 : ((sbyte)(offset << 1) >> 1) * 15;
-				System.TimeSpan timeSpan = new System.TimeSpan(0, TZoffset, 0);
+				System.TimeSpan timeSpan = ToUtcOffset(offset);
 				// Bits 25-31 hold the year since 1980, 21-24 the month, 16-20 the day, 11-15 the
 				// hour and 5-10 the minute.
 				int year = System.Convert.ToInt32(((timeStamp & 0b1111111000000000_0000000000000000) >> 25) + 1980);
@@ -157,8 +163,7 @@ namespace WinFileSearch.FAT
 		{
 			try
 			{
-				int TZoffset = (offset & 0x80) == 0 ? 0 : ((sbyte)(offset << 1) >> 1) * 15;
-				System.TimeSpan timeSpan = new System.TimeSpan(0, TZoffset, 0);
+				System.TimeSpan timeSpan = ToUtcOffset(offset);
 				int year = System.Convert.ToInt32(((timeStamp & 0b1111111000000000_0000000000000000) >> 25) + 1980);
 				int month = System.Convert.ToInt32((timeStamp & 0b0000000111100000_0000000000000000) >> 21);
 				int day = System.Convert.ToInt32((timeStamp >> 16) & 0b0000000000011111);
