@@ -180,10 +180,9 @@ namespace WinFileSearch.FAT
         public override ulong GetOffset(uint clusterIndex)
         {
             ulong fatStart = Convert.ToUInt64(ReservedSectors) + Convert.ToUInt64(SectorsPerFat) * Convert.ToUInt64(NumberOfFats);
-            uint cint1 = (32 * Convert.ToUInt32(RootEntries) + Convert.ToUInt32(BytesPerSector) - 1) / Convert.ToUInt32(BytesPerSector);
-            ulong datastart = fatStart + Convert.ToUInt64(cint1);
-            ulong offset = (datastart + Convert.ToUInt64(clusterIndex - 2) * Convert.ToUInt64(SectorsPerCluster)) * Convert.ToUInt64(BytesPerSector);
-            return offset;
+            uint rootDirectorySectors = (DirectoryEntry.DIRECTORYENTRY_SIZE * Convert.ToUInt32(RootEntries) + Convert.ToUInt32(BytesPerSector) - 1) / Convert.ToUInt32(BytesPerSector);
+            ulong dataStart = fatStart + rootDirectorySectors;
+            return (dataStart + Convert.ToUInt64(clusterIndex - 2) * Convert.ToUInt64(SectorsPerCluster)) * Convert.ToUInt64(BytesPerSector);
         }
 
         public override ulong GetSectorCount()

@@ -100,7 +100,7 @@ namespace WinFileSearch.FAT
         /// of chain, or at an index out of range or already in clusters, which breaks loops in a
         /// damaged chain.
         /// </summary>
-        public override void CopyAllClusters(uint firstCluster, ICollection<uint> clusters, BootSector bootSector, IPartitionStream paritionStream, Stream targetStream, ulong fileSize, bool isUsed)
+        public override void CopyAllClusters(uint firstCluster, ICollection<uint> clusters, BootSector bootSector, IPartitionStream partitionStream, Stream targetStream, ulong fileSize, bool isUsed)
         {
             // An out-of-range or already copied first cluster writes nothing and raises no error.
             if((firstCluster >= Fat.Count) || clusters.Contains(firstCluster))
@@ -112,7 +112,7 @@ namespace WinFileSearch.FAT
             var clusterExceptions = new List<Exception>();
             // Read failures are returned rather than thrown so later clusters are still copied;
             // they are thrown together once the chain ends.
-            var ex = CopyCluster(GetOffset(firstCluster), bootSector, paritionStream, targetStream, ref remainingSize);
+            var ex = CopyCluster(GetOffset(firstCluster), bootSector, partitionStream, targetStream, ref remainingSize);
             
             clusters.Add(firstCluster);
 
@@ -180,7 +180,7 @@ namespace WinFileSearch.FAT
                     }
                 }
 
-                ex = CopyCluster(GetOffset(clusterIndex), bootSector, paritionStream, targetStream, ref remainingSize);
+                ex = CopyCluster(GetOffset(clusterIndex), bootSector, partitionStream, targetStream, ref remainingSize);
 
                 if (ex != null)
                 {

@@ -188,7 +188,7 @@ namespace WinFileSearch.FAT
             {
                 return false;
             }
-            else if (DirectoryEntry.IsLongFileName(entryBuffer[BIOSPARAMETERBLOCK_OFFSET]))
+            else if (DirectoryEntry.IsLongFileName(entryBuffer[11]))
             {
                longFileNames.Add(new LongFileNameEntry(entryBuffer));
             }
@@ -197,11 +197,11 @@ namespace WinFileSearch.FAT
                 bool used = true;
 
                 // 0x05 in the first byte stands for a name that really starts with 0xE5.
-                if (entryBuffer[0] == 0x05)
+                if (entryBuffer[0] == DirectoryEntry.DIR_ENTRY_FIRST_CHAR_IS_E5)
                 {
                     buffer[offset] = 0xe5;
                 }
-                else if (entryBuffer[0] == 0xe5)
+                else if (entryBuffer[0] == DirectoryEntry.DIR_ENTRY_UNUSED)
                 {
                     buffer[offset] = 0x5f;
                     used = false;

@@ -110,14 +110,13 @@ namespace WinFileSearch.FAT
                 // The boot code starts after the 11-byte jump and OEM ID plus the parameter block.
                 // For example, a 90-byte span with a 512-byte sector leaves 422 bytes of code,
                 // signature included.
-                var boSize = 11 + BiosParameterBlock.GetBiosParameterBlockSize();
+                var codeOffset = 11 + BiosParameterBlock.GetBiosParameterBlockSize();
 
                 // When the parameter block fills the whole buffer the code is empty rather than a
                 // zero-length slice.
-                if (buffer.Length != boSize)
+                if (buffer.Length != codeOffset)
                 {
-                    var remainingSlice = buffer[boSize..];
-                    Code = remainingSlice.ToArray();
+                    Code = buffer[codeOffset..].ToArray();
                 }
                 else
                 {

@@ -257,8 +257,8 @@ namespace WinFileSearch.FAT
             }
 
             // Check last modified date
-            int lsecond = (LastModifiedTime & 0x1F) << 1;
-            if (lsecond is < 0 or > 59)
+            int lastModifiedSecond = (LastModifiedTime & 0x1F) << 1;
+            if (lastModifiedSecond is < 0 or > 59)
                 return false;
 
             try {
@@ -268,7 +268,7 @@ namespace WinFileSearch.FAT
                     (LastModifiedDate & 0x1F),
                     (LastModifiedTime & 0xF800) >> 11,
                     (LastModifiedTime & 0x7E0) >> 5,
-                    lsecond);
+                    lastModifiedSecond);
                 return true;
             }
             catch {
@@ -287,7 +287,7 @@ namespace WinFileSearch.FAT
         /// A long-name record has the read-only, hidden, system and volume-label bits all set
         /// (0x0F) once the two upper bits are masked off.
         /// </summary>
-        public static bool IsLongFileName(byte attrByte) => (attrByte & 0x3F) == DirectoryEntry.ATTRIBUTE_LONG_NAME;
+        public static bool IsLongFileName(byte attrByte) => (attrByte & DirectoryEntry.ATTRIBUTE_LONG_NAME_MASK) == DirectoryEntry.ATTRIBUTE_LONG_NAME;
 
         public bool IsVolumeLabel() => (this.Attribute & DirectoryEntry.ATTRIBUTE_VOL_LABEL) == DirectoryEntry.ATTRIBUTE_VOL_LABEL;
 

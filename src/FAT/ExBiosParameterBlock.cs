@@ -311,8 +311,8 @@ namespace WinFileSearch.FAT
 
             // The table must hold one 4-byte entry per cluster plus the two leading entries; for
             // example 1000 clusters need 4008 bytes, and a smaller table is ignored.
-            var der = (Convert.ToUInt64(ClusterCount) << 2) + 4 + 4;
-            if (fatSize < der)
+            var minimumFatSize = (Convert.ToUInt64(ClusterCount) << 2) + 4 + 4;
+            if (fatSize < minimumFatSize)
             {
                 return;
             }
@@ -493,8 +493,8 @@ namespace WinFileSearch.FAT
                 return false;
             }
 
-            int ffa = Convert.ToInt32(startIndex + 0x40 + 20);
-            return BitConverter.ToUInt32(buffer, ffa) != 0;
+            int fatLengthIndex = Convert.ToInt32(startIndex + 0x40 + 20);
+            return BitConverter.ToUInt32(buffer, fatLengthIndex) != 0;
         }
 
         private static bool AddDirectoryEntry(Dictionary<string, List<IDirectoryEntry>> directoryEntries, FileAndDirectoryEntry fileAndDirectoryEntry, IReadOnlyList<FileNameEntry> longFileNames, StreamExtensionEntry streamExtensionEntry)
@@ -556,14 +556,14 @@ namespace WinFileSearch.FAT
 
             // The volume label takes its times from the System Volume Information directory,
             // preferring live, valid entries in both lists.
-            if (directoryEntries.TryGetValue(string.Empty, out var ent0) &&
-                directoryEntries.TryGetValue("System Volume Information", out var ent1) &&
-                ent0.Count > 0 && ent1.Count > 0)
+            if (directoryEntries.TryGetValue(string.Empty, out var volumeLabelEntries) &&
+                directoryEntries.TryGetValue("System Volume Information", out var systemVolumeInformationEntries) &&
+                volumeLabelEntries.Count > 0 && systemVolumeInformationEntries.Count > 0)
             {
-                var volumeEntry = ent0.OrderBy(l => l.IsUsed && l.IsValid ? 0 : 1).OfType<VolumeLabelEntry>().FirstOrDefault();
+                var volumeEntry = volumeLabelEntries.OrderBy(l => l.IsUsed && l.IsValid ? 0 : 1).OfType<VolumeLabelEntry>().FirstOrDefault();
                 if(volumeEntry is not null)
                 {
-                    var sysVolInfoEntry = ent1.OrderBy(l => l.IsUsed && l.IsValid ? 0 : 1).First() as EntrySet;
+                    var sysVolInfoEntry = systemVolumeInformationEntries.OrderBy(l => l.IsUsed && l.IsValid ? 0 : 1).First() as EntrySet;
                     if (sysVolInfoEntry != null)
                     {
                         volumeEntry.SysVolInfoLastModTime = sysVolInfoEntry.FileAndDirectoryEntry.GetLastModifiedDateTime();
@@ -603,13 +603,13 @@ namespace WinFileSearch.FAT
 
                     if (v is EntrySet entrySet)
                     {
-                        var n1 = Path.GetFileNameWithoutExtension(v.Name);
-                        var n2 = Path.GetExtension(v.Name);
-                        entrySet.Name = n1 + "(" + n.ToString() + ")" + n2;
+                        var name = Path.GetFileNameWithoutExtension(v.Name);
+                        var extension = Path.GetExtension(v.Name);
+                        entrySet.Name = name + "(" + n.ToString() + ")" + extension;
 
-                        n1 = Path.GetFileNameWithoutExtension(v.LongName);
-                        n2 = Path.GetExtension(v.LongName);
-                        entrySet.LongName = n1 + "(" + n.ToString() + ")" + n2;
+                        name = Path.GetFileNameWithoutExtension(v.LongName);
+                        extension = Path.GetExtension(v.LongName);
+                        entrySet.LongName = name + "(" + n.ToString() + ")" + extension;
                         entries.Add(v);
                     }
                 }
@@ -655,16 +655,16 @@ namespace WinFileSearch.FAT
                 // same cases as live ones, so deleted files are listed too.
                 switch (buffer[0] | 0x80)
                 {
-                    case 0x81:
+                    case DirectoryEntry.DIR_ENTRY_BITMAP:
                         basicEntries.Add(new AllocationBitmapEntry(buffer));
                         continue;
-                    case 0x82:
+                    case DirectoryEntry.DIR_ENTRY_UP_CASE_TABLE:
                         basicEntries.Add(new UpCaseTableEntry(buffer));
                         continue;
-                    case 0x83:
+                    case DirectoryEntry.DIR_ENTRY_VOLUME_LABEL:
                         basicEntries.Add(new VolumeLabelEntry(buffer));
                         continue;
-                    case 0x85:
+                    case DirectoryEntry.DIR_ENTRY_FILE_AND_DIRECTORY:
                         break;
                     default:
                         continue;
@@ -733,10 +733,10 @@ namespace WinFileSearch.FAT
                 // skipped but still count toward SecondaryCount.
                 switch (entryBuffer[0] | 0x80)
                 {
-                    case 0xC0:
+                    case DirectoryEntry.DIR_ENTRY_STREAM_EXTENSION:
                         streamExtensionEntry = new StreamExtensionEntry(entryBuffer);
                         break;
-                    case 0xC1:
+                    case DirectoryEntry.DIR_ENTRY_FILE_NAME:
                         fileNames.Add(new FileNameEntry(entryBuffer));
                         break;
                 }

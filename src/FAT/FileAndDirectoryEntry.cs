@@ -133,8 +133,8 @@ namespace WinFileSearch.FAT
 		/// </summary>
 		private static System.TimeSpan ToUtcOffset(byte offset)
 		{
-			int TZoffset = (offset & 0x80) == 0 ? 0 : ((sbyte)(offset << 1) >> 1) * 15;
-			return new System.TimeSpan(0, TZoffset, 0);
+			int offsetMinutes = (offset & 0x80) == 0 ? 0 : ((sbyte)(offset << 1) >> 1) * 15;
+			return new System.TimeSpan(0, offsetMinutes, 0);
 		}
 		private static bool IsValidDateTime(uint timeStamp, int seconds, int milliseconds, byte offset)
 		{
