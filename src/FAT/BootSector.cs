@@ -187,10 +187,7 @@ namespace WinFileSearch.FAT
         /// </summary>
         public ulong GetClusterCount()
         {
-            var totalClustersDividend = BiosParameterBlock.GetSectorCount();
-            var totalClustersDivisor = BiosParameterBlock.SectorsPerCluster;
-            var totalClusters = totalClustersDividend / totalClustersDivisor;
-            return totalClusters;
+            return BiosParameterBlock.GetSectorCount() / BiosParameterBlock.SectorsPerCluster;
         }
 
         /// <summary>
