@@ -51,7 +51,7 @@ namespace WinFileSearch.NTFS
         protected Attribute _BitmapAttribute;
         protected IReadOnlyList<Attribute> _DataAttributes;
         protected AttributeFileName _FileNameAttribute;
-        protected AttributeIndexRoot _IndexRootAttribte;
+        protected AttributeIndexRoot _IndexRootAttribute;
         protected IReadOnlyList<Attribute> _ListAttributes;
         #endregion
 
@@ -99,32 +99,30 @@ namespace WinFileSearch.NTFS
             int sector = UsaOffset;
             // The first array entry is the check value that every sector's last two bytes must
             // equal.
-            ushort val = BitConverter.ToUInt16(buffer, sector);
+            ushort checkValue = BitConverter.ToUInt16(buffer, sector);
             sector += 2;
             // End of the update sequence array; UsaCount << 1 is its length in bytes, so 3 entries
             // at offset 48 end at 54.
-            int max = UsaOffset + (UsaCount << 1);
+            int usaEnd = UsaOffset + (UsaCount << 1);
 
             // Walks sector ends (512, 1024, ...) and stops at the buffer end or when the array
             // runs out, whichever comes first.
-            for (uint sectorOffset = BootSector.BytesPerSector; sectorOffset <= buffer.Length && sector < max; sectorOffset += BootSector.BytesPerSector)
+            for (uint sectorOffset = BootSector.BytesPerSector; sectorOffset <= buffer.Length && sector < usaEnd; sectorOffset += BootSector.BytesPerSector)
             {
                 // The last two bytes of each sector hold the check value in place of the real
                 // data.
-                uint OverWriteValueOffset = sectorOffset - 2;
-                ushort step = BitConverter.ToUInt16(buffer, Convert.ToInt32(OverWriteValueOffset));
+                uint overwrittenValueOffset = sectorOffset - 2;
+                ushort sectorEndValue = BitConverter.ToUInt16(buffer, Convert.ToInt32(overwrittenValueOffset));
                 // A mismatch means the sector was not written along with the rest of the record,
                 // so the record is rejected as torn.
-                if (step != val)
+                if (sectorEndValue != checkValue)
                 {
                     throw new FileRecordHeaderException(Resources.UpdateSequenceNumberMismatch);
                 }
                 // Puts the saved original bytes back, in array order, so the buffer is changed in
                 // place and later attribute parsing sees real data.
-                byte pValueByte0 = buffer[sector++];
-                byte pValueByte1 = buffer[sector++];
-                buffer[OverWriteValueOffset + 0] = pValueByte0;
-                buffer[OverWriteValueOffset + 1] = pValueByte1;
+                buffer[overwrittenValueOffset] = buffer[sector++];
+                buffer[overwrittenValueOffset + 1] = buffer[sector++];
             }
         }
 
@@ -152,7 +150,7 @@ namespace WinFileSearch.NTFS
             this._BitmapAttribute = header._BitmapAttribute;
             this._DataAttributes = header._DataAttributes;
             this._FileNameAttribute = header._FileNameAttribute;
-            this._IndexRootAttribte = header._IndexRootAttribte;
+            this._IndexRootAttribute = header._IndexRootAttribute;
             this._ListAttributes = header._ListAttributes;
         }
 
@@ -309,14 +307,14 @@ namespace WinFileSearch.NTFS
         /// Prefers a non-DOS name: a DOS-type name is kept only until another name attribute
         /// replaces it. Entries that fail to parse are skipped.
         /// </summary>
-        internal virtual AttributeFileName GetFileNameAttribte()
+        internal virtual AttributeFileName GetFileNameAttribute()
         {
             if (this._FileNameAttribute != null)
                 return this._FileNameAttribute;
-            var attibutes = this.FindAttributes(AttributeType.AttributeFileName, null);
-            if (attibutes == null || attibutes.Count == 0)
+            var attributes = this.FindAttributes(AttributeType.AttributeFileName, null);
+            if (attributes == null || attributes.Count == 0)
                 return null;
-            foreach (Attribute fileNameAttribute in attibutes)
+            foreach (Attribute fileNameAttribute in attributes)
             {
                 if (fileNameAttribute is ResidentAttribute rAttr && rAttr.OffsetFromFileHeader != null)
                 {
@@ -334,14 +332,14 @@ namespace WinFileSearch.NTFS
 
         internal virtual AttributeIndexRoot GetIndexRootAttribute(IPartitionStream partitionStream)
         {
-            if (this._IndexRootAttribte != null)
-                return this._IndexRootAttribte;
+            if (this._IndexRootAttribute != null)
+                return this._IndexRootAttribute;
             // Only the directory index named $I30 is looked at.
             if (this.FindAttribute(AttributeType.AttributeIndexRoot, "$I30") is not Attribute attr)
                 return null;
             ReadOnlySpan<byte> values = this.GetAttributeValues(partitionStream, attr);
-            this._IndexRootAttribte = new AttributeIndexRoot(values);
-            return this._IndexRootAttribte;
+            this._IndexRootAttribute = new AttributeIndexRoot(values);
+            return this._IndexRootAttribute;
         }
 
         /// <summary>
@@ -351,15 +349,14 @@ namespace WinFileSearch.NTFS
         internal virtual List<AttributeIndexAllocation> GetIndexAllocations(IPartitionStream partitionStream)
         {
             List<AttributeIndexAllocation> result = new List<AttributeIndexAllocation>();
-            var attibutes = this.FindAttributes(AttributeType.AttributeIndexAllocation, "$I30");
-            if (attibutes == null || attibutes.Count == 0)
+            var attributes = this.FindAttributes(AttributeType.AttributeIndexAllocation, "$I30");
+            if (attributes == null || attributes.Count == 0)
                 return result;
-            foreach (Attribute attr in attibutes)
+            foreach (Attribute attr in attributes)
             {
                 try
                 {
-                    var ia = new AttributeIndexAllocation(this.GetAttributeValues(partitionStream, attr));
-                    result.Add(ia);
+                    result.Add(new AttributeIndexAllocation(this.GetAttributeValues(partitionStream, attr)));
                 }
                 catch (Exception)
                 {
@@ -401,8 +398,8 @@ namespace WinFileSearch.NTFS
             {
                 foreach (Attribute attr in this.GetListAttributes())
                 {
-                    var attribs = new AttributeAttributeList(this.GetAttributeValues(partitionStream, attr));
-                    result.AddRange(attribs.Entries.Select(e => e.SequenceNumber));
+                    var attributeList = new AttributeAttributeList(this.GetAttributeValues(partitionStream, attr));
+                    result.AddRange(attributeList.Entries.Select(e => e.SequenceNumber));
                 }
             }
             catch (Exception ex)
@@ -434,7 +431,7 @@ namespace WinFileSearch.NTFS
         {
             try
             {
-                var fileNameAttribute = this.GetFileNameAttribte();
+                var fileNameAttribute = this.GetFileNameAttribute();
                 if (fileNameAttribute == null)
                 {
                     name = "File #" + currentFileIndex;
@@ -549,13 +546,13 @@ namespace WinFileSearch.NTFS
             return this._DataAttributes;
         }
 
-        internal override AttributeFileName GetFileNameAttribte()
+        internal override AttributeFileName GetFileNameAttribute()
         {
-            if (base.GetFileNameAttribte() is AttributeFileName attr)
+            if (base.GetFileNameAttribute() is AttributeFileName attr)
                 return attr;
             foreach (var subNode in this.Subnodes)
             {
-                if (subNode.GetFileNameAttribte() is AttributeFileName attr2)
+                if (subNode.GetFileNameAttribute() is AttributeFileName attr2)
                 {
                     this._FileNameAttribute = attr2;
                     return attr2;
@@ -590,7 +587,7 @@ namespace WinFileSearch.NTFS
             {
                 if (subNode.GetIndexRootAttribute(partitionStream) is AttributeIndexRoot attr2)
                 {
-                    this._IndexRootAttribte = attr2;
+                    this._IndexRootAttribute = attr2;
                     return attr2;
                 }
             }

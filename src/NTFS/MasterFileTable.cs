@@ -62,11 +62,11 @@ namespace WinFileSearch.NTFS
             if (!bootSector.Validate(out var errors))
                 throw new BootSectorException(errors);
 
-            var mftOffsetMultiplierBytes = Convert.ToUInt64(bootSector.SectorsPerCluster);
+            var sectorsPerCluster = Convert.ToUInt64(bootSector.SectorsPerCluster);
             // MFT start in sectors: the start cluster times sectors per cluster.
-            var mftOffsetMultiplier = bootSector.MftStartLcn * mftOffsetMultiplierBytes;
+            var mftStartSector = bootSector.MftStartLcn * sectorsPerCluster;
             var fileRecordSizeSectors = bootSector.GetFileRecordSize() / bootSector.BytesPerSector;
-            var mftHeader = bootSector.ReadMasterFileTable(partitionStream, mftOffsetMultiplier, fileRecordSizeSectors);
+            var mftHeader = bootSector.ReadMasterFileTable(partitionStream, mftStartSector, fileRecordSizeSectors);
 
             if (mftHeader == null)
                 throw new MasterFileTableException(Resources.MissingMFT);
@@ -99,14 +99,14 @@ namespace WinFileSearch.NTFS
                 {
                     if (!nrAttr.TryGetValues(this, partitionStream, vcn, clustersPerFileRecord, out var buffer))
                         throw new FileRecordHeaderException(Resources.FailedToReadFileHeader);
-                    byte[] b = new byte[fileRecordSize];
+                    byte[] record = new byte[fileRecordSize];
                     // When records are smaller than a cluster, the record sits at byteOffset
                     // modulo the cluster size inside the cluster that was read.
                     if (fileRecordSize >= clusterSize)
-                        Array.Copy(buffer, 0, b, 0, fileRecordSize);
+                        Array.Copy(buffer, 0, record, 0, fileRecordSize);
                     else
-                        Array.Copy(buffer, (long)(byteOffset % clusterSize), b, 0, fileRecordSize);
-                    return new FileRecordHeaderBase(b, this.BootSector);
+                        Array.Copy(buffer, (long)(byteOffset % clusterSize), record, 0, fileRecordSize);
+                    return new FileRecordHeaderBase(record, this.BootSector);
                 }
             }
             throw new FileRecordHeaderException(Resources.FailedToReadFileHeader);

@@ -95,19 +95,19 @@ namespace WinFileSearch.NTFS
 
         public override string GetDescription()
         {
-            var sDescription = this.GetDisplayName();
+            var description = this.GetDisplayName();
 
             if (this.MFT is not null) {
                 if (this.MFT.BytesInUse == 0) {
-                    sDescription += ". master file table (MFT) indicated data size of 0 byte.";
+                    description += ". master file table (MFT) indicated data size of 0 byte.";
                 } else {
-                    sDescription = sDescription + ", with possibly " + Utilities.SizeToString(this.MFT.BytesInUse) + " of data.";
+                    description = description + ", with possibly " + Utilities.SizeToString(this.MFT.BytesInUse) + " of data.";
                 }
             } else {
-                sDescription += ", with master file table (MFT) missing.";
+                description += ", with master file table (MFT) missing.";
             }
 
-            return sDescription;
+            return description;
         }
 
         /// <summary>
@@ -118,7 +118,7 @@ namespace WinFileSearch.NTFS
         /// </summary>
         public IDeletedDirectory LoadDirectory(DeviceScanner scanner, IPartitionStream partitionStream, FileRecordHeader fileRecordHeader, AddRootFileHeaderRequestCollection addFileHeaderRequests, int progressPercentage)
         {
-            var attributeFileName = fileRecordHeader.GetFileNameAttribte();
+            var attributeFileName = fileRecordHeader.GetFileNameAttribute();
             if (attributeFileName is null) {
                 return null;
             }
@@ -242,7 +242,7 @@ namespace WinFileSearch.NTFS
         /// </summary>
         public IDeletedFile LoadFile(FileRecordHeader fileRecordHeader, AddRootFileHeaderRequestCollection addFileHeaderRequests, int currentFileIndex)
         {
-            var attributeFileName = fileRecordHeader.GetFileNameAttribte();
+            var attributeFileName = fileRecordHeader.GetFileNameAttribute();
             if (attributeFileName is null) {
                 return null;
             }
@@ -306,26 +306,26 @@ namespace WinFileSearch.NTFS
         /// </summary>
         protected void LoadFiles(PartitionScanner scanner, DoWorkEventArgs e, IPartitionStream partitionStream, MasterFileTable mft)
         {
-            var fileAttribute = mft.GetBitmapAttribute();
-            var fileBitmap = mft.GetAttributeValues(partitionStream, fileAttribute);
-            var fileRecordOffset = mft.BootSector.GetFileRecordSize();
+            var bitmapAttribute = mft.GetBitmapAttribute();
+            var fileBitmap = mft.GetAttributeValues(partitionStream, bitmapAttribute);
+            var fileRecordSize = mft.BootSector.GetFileRecordSize();
             var addFileHeaderRequests = new AddRootFileHeaderRequestCollection();
 
             // Record count is the MFT data size divided by the record size. For example, 1,048,576
             // / 1024 = 1024 records. Convert.ToInt32 throws if the quotient exceeds int.MaxValue.
-            var index = Convert.ToInt32(mft.GetDataSize() / fileRecordOffset);
+            var recordCount = Convert.ToInt32(mft.GetDataSize() / fileRecordSize);
             var completedProgress = 0;
             var fileRecordHeaders = new Dictionary<ulong, FileRecordHeaderBase>();
 
-            for (var i = 0; i < index; i++) {
+            for (var i = 0; i < recordCount; i++) {
                 if (scanner.CancellationPending) {
                     e.Cancel = true;
                     break;
                 }
 
-                // The first pass covers 0 to 500. For example, with index 2000 and i = 999: 1000 *
+                // The first pass covers 0 to 500. For example, with recordCount 2000 and i = 999: 1000 *
                 // 1000 / 2000 / 2 = 250, which is shown as 25%.
-                var progressPercent = (int)((i + 1L) * 1000 / index / 2);
+                var progressPercent = (int)((i + 1L) * 1000 / recordCount / 2);
 
                 try {
                     var fileRecordMetadata = mft.ReadFileRecord(i, partitionStream);
@@ -333,7 +333,7 @@ namespace WinFileSearch.NTFS
                     fileRecordMetadata.IsInUse = AttributeBitmap.Bitset(fileBitmap, i);
                     // The key is the record's byte offset within the MFT, which is i * record
                     // size. Each i is used once, so Add never sees a duplicate key.
-                    fileRecordHeaders.Add((Convert.ToUInt64(i) * Convert.ToUInt64(fileRecordOffset)), fileRecordMetadata);
+                    fileRecordHeaders.Add((Convert.ToUInt64(i) * Convert.ToUInt64(fileRecordSize)), fileRecordMetadata);
 
                     if (scanner.CancellationPending) {
                         e.Cancel = true;
@@ -368,9 +368,9 @@ namespace WinFileSearch.NTFS
                 }
 
                 // The second pass adds 500 and still divides by the MFT record count, not by the
-                // converted count. For example, with index 2000 and fileIndex 999: 500 + 250 =
+                // converted count. For example, with recordCount 2000 and fileIndex 999: 500 + 250 =
                 // 750.
-                var progressPercent = 500 + (int)((fileIndex + 1L) * 1000 / index / 2);
+                var progressPercent = 500 + (int)((fileIndex + 1L) * 1000 / recordCount / 2);
 
                 try {
                     var fileHeader = convertedFileRecordHeaders[fileIndex];
@@ -446,7 +446,7 @@ namespace WinFileSearch.NTFS
                     // If the file-name attribute is missing or cannot be read, the name "File #"
                     // plus the index is used and the times are left empty.
                     try {
-                        var fileNameAttribute = fileRecordHeader.GetFileNameAttribte();
+                        var fileNameAttribute = fileRecordHeader.GetFileNameAttribute();
                         if (fileNameAttribute is null) {
                             fileName = "File #" + i.ToString();
                             creationTime = modificationTime = accessedTime = default;
@@ -484,7 +484,7 @@ namespace WinFileSearch.NTFS
                     // The offset is relative to the partition. Adding PartitionOffset gives the
                     // absolute position on the device.
                     var fileOffset = this.GetDataOffsetOnDisk(dataAttribute, fileRecordHeader, i);
-                    var fileFlags = fileRecordHeader.GetFileNameAttribte()?.FileAttributes;
+                    var fileFlags = fileRecordHeader.GetFileNameAttribute()?.FileAttributes;
                     traceFileWriter.WriteLine("Debug - " + i.ToString() + "\t" + fileName + "\t" + (fileOffset + this.PartitionOffset) + "\t" + creationTime + "\t" + modificationTime + "\t" + accessedTime + "\t" + (dataSize is null ? "" : dataSize.ToString()) + "\t" + (dataSizeOccupiedOnDisk is null ? "" : dataSizeOccupiedOnDisk.ToString()) + "\t" + fileRecordHeader.Flags + "\t" + (fileFlags is null ? "" : fileFlags.Value.ToString("X")));
                 }
                 catch {
@@ -534,7 +534,7 @@ namespace WinFileSearch.NTFS
                 }
             }
             else {
-                var fileNameAttribute = fileRecordHeader.GetFileNameAttribte();
+                var fileNameAttribute = fileRecordHeader.GetFileNameAttribute();
                 // With no MFT yet, system-flagged records named $MFT or $MFTMirr are used to build
                 // one.
                 if (fileNameAttribute is not null && (fileNameAttribute.FileAttributes & 0x0004) != 0) {
@@ -604,9 +604,9 @@ namespace WinFileSearch.NTFS
 
             // The buffer holds the cluster size in bytes times 1024. For example, 4096 * 1024
             // bytes = 4 MiB is read per pass.
-            var clusterCountInBuffer = Convert.ToInt32(this.GetClusterSize());
-            const uint c_numFileHeadersRead = 1024;
-            var clustersBuffer = new byte[clusterCountInBuffer * c_numFileHeadersRead];
+            var clusterSize = Convert.ToInt32(this.GetClusterSize());
+            const uint clusterCountInBuffer = 1024;
+            var clustersBuffer = new byte[clusterSize * clusterCountInBuffer];
 
             // Progress is in tenths of a percent of the device length, for example 250 for a
             // quarter of the way through.
@@ -615,7 +615,7 @@ namespace WinFileSearch.NTFS
 
             var bootSectorsFound = new ConcurrentBag<object>();
 
-            while (this.TryGetFileRecordHeaders(deviceStream, c_numFileHeadersRead, clustersBuffer, currentPosition, bootSectorsFound, out var fileRecordHeaders)) {
+            while (this.TryGetFileRecordHeaders(deviceStream, clusterCountInBuffer, clustersBuffer, currentPosition, bootSectorsFound, out var fileRecordHeaders)) {
                 if (diskScanner.CancellationPending) {
                     e.Cancel = true;
                     break;
@@ -759,14 +759,14 @@ namespace WinFileSearch.NTFS
         {
             var fileRecordHeaders = new Dictionary<ulong, List<FileRecordHeader>>(fileRecordHeadersDictionary.Count);
 
-            int iFile = 0;
+            int headerCount = 0;
 
             foreach (var fileRecordHeaderEntry in fileRecordHeadersDictionary.Where(h => h.Value.HasNoParent())) {
                 var fileRecordHeader = new FileRecordHeader(fileRecordHeaderEntry.Key, fileRecordHeaderEntry.Value);
                 AddFileRecordHeader(fileRecordHeaders, fileRecordHeader);
 
-                if ((++iFile & 1024) == 0) {
-                    App.Current.SetProgressText(string.Format(Properties.Resources.ProgressDlg_RecordCounter, iFile, fileRecordHeadersDictionary.Count), string.Empty);
+                if ((++headerCount & 1024) == 0) {
+                    App.Current.SetProgressText(string.Format(Properties.Resources.ProgressDlg_RecordCounter, headerCount, fileRecordHeadersDictionary.Count), string.Empty);
                 }
             }
 
@@ -782,8 +782,8 @@ namespace WinFileSearch.NTFS
                     AddFileRecordHeader(fileRecordHeaders, fileRecordHeader);
                 }
 
-                if ((++iFile & 1024) == 0) {
-                    App.Current.SetProgressText(string.Format(Properties.Resources.ProgressDlg_RecordCounter, iFile, fileRecordHeadersDictionary.Count), string.Empty);
+                if ((++headerCount & 1024) == 0) {
+                    App.Current.SetProgressText(string.Format(Properties.Resources.ProgressDlg_RecordCounter, headerCount, fileRecordHeadersDictionary.Count), string.Empty);
                 }
             }
 
@@ -854,10 +854,10 @@ namespace WinFileSearch.NTFS
             {
                 // Skips the unreadable block. The result is true only if the seek landed exactly
                 // past it.
-                ulong sectorNum = currentPosition + (uint)clustersBuffer.Length;
-                deviceStream.Seek(sectorNum);
+                ulong nextBlockPosition = currentPosition + (uint)clustersBuffer.Length;
+                deviceStream.Seek(nextBlockPosition);
                 fileRecordHeaders = new SortedList<ulong, FileRecordHeaderBase>();
-                return deviceStream.CurrentPosition == sectorNum;
+                return deviceStream.CurrentPosition == nextBlockPosition;
             }
 
             uint bytesPerFileRecord = this.BootSector.GetFileRecordSize();
@@ -870,7 +870,7 @@ namespace WinFileSearch.NTFS
             _ = Parallel.For(0, sectorCountRead, (long i, ParallelLoopState _) => {
                 uint sectorOffset = (uint)i * bytesPerSector;
                 // Each sector is tested for a record signature in its first four bytes.
-                if (BitConverter.ToUInt32(new ReadOnlySpan<byte>(clustersBuffer, (int)sectorOffset, 4)) == 0x454C4946) {
+                if (BitConverter.ToUInt32(new ReadOnlySpan<byte>(clustersBuffer, (int)sectorOffset, 4)) == RecordHeader.FileRecordType) {
                     // A record that fits inside the data read is copied from the buffer. One that
                     // reaches its end is read again from the stream after the parallel loop,
                     // because that read has to move the shared stream.
@@ -907,9 +907,9 @@ namespace WinFileSearch.NTFS
                     // taken from the buffer.
                     var sectorPosition = currentPosition + sectorIndex * bytesPerSector;
                     deviceStream.Seek(sectorPosition);
-                    var b = new byte[(int)bytesPerFileRecord];
-                    deviceStream.Read(b, 0, b.Length);
-                    var fileRecordHeader = new FileRecordHeaderBase(b, bootSector);
+                    var record = new byte[(int)bytesPerFileRecord];
+                    deviceStream.Read(record, 0, record.Length);
+                    var fileRecordHeader = new FileRecordHeaderBase(record, bootSector);
                     fileHeaders[sectorPosition] = fileRecordHeader;
                 }
                 catch {
@@ -924,9 +924,9 @@ namespace WinFileSearch.NTFS
         internal static void BuildFileRecord(PartitionBootSector bootSector, byte[] clustersBuffer, ulong currentPosition, uint bytesPerFileRecord, ConcurrentDictionary<ulong, FileRecordHeaderBase> fileHeaders, uint sectorOffset)
         {
             try {
-                var b = new byte[(int)bytesPerFileRecord];
-                Array.Copy(clustersBuffer, sectorOffset, b, 0, b.Length);
-                var fileRecordHeader = new FileRecordHeaderBase(b, bootSector);
+                var record = new byte[(int)bytesPerFileRecord];
+                Array.Copy(clustersBuffer, sectorOffset, record, 0, record.Length);
+                var fileRecordHeader = new FileRecordHeaderBase(record, bootSector);
                 fileHeaders[currentPosition + sectorOffset] = fileRecordHeader;
             }
             catch {

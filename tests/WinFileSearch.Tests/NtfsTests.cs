@@ -105,7 +105,7 @@ namespace WinFileSearch.Tests
 			Assert.Equal(0xAB, header.Buffer[510]);
 			Assert.Equal(0xCD, header.Buffer[511]);
 			Assert.NotNull(header.GetStandardInfoAttribute());
-			var fileName = header.GetFileNameAttribte();
+			var fileName = header.GetFileNameAttribute();
 			Assert.Equal("a.txt", fileName.Name);
 			Assert.Equal(RootReference, fileName.DirectoryFileReferenceNumber);
 			var data = Assert.IsType<NonResidentAttribute>(Assert.Single(header.GetDataAttributes()));
