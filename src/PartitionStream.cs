@@ -31,8 +31,8 @@ internal class PartitionStream : DeviceStream, IPartitionStream
             {
                 // Rounds down to a whole sector, since raw device seeks must be sector aligned.
                 // With 512-byte sectors, an end of 1000 gives 512.
-                var roundUpPosition = (ulong)(lengthFromSizeAndPartitionOffset / this._BytesPerSector) * this._BytesPerSector; 
-                if (Win32.SetFilePointerEx(this._DeviceHandle, (long)roundUpPosition, out var newPositionFromBeginning, 0) && newPositionFromBeginning == (long)roundUpPosition)
+                var sectorAlignedEnd = (ulong)(lengthFromSizeAndPartitionOffset / this._BytesPerSector) * this._BytesPerSector; 
+                if (Win32.SetFilePointerEx(this._DeviceHandle, (long)sectorAlignedEnd, out var newPositionFromBeginning, 0) && newPositionFromBeginning == (long)sectorAlignedEnd)
                 {
                     // A failed probe leaves _Length unchanged, and any exception from the probe is
                     // swallowed.
@@ -99,20 +99,20 @@ internal class PartitionStream : DeviceStream, IPartitionStream
     public override long Seek(long offset, SeekOrigin origin)
     {
         var newPosition = this.CalculatePosition(offset, origin);
-        var newSectorAligmedPosition = newPosition / this._BytesPerSector * this._BytesPerSector;
+        var newSectorAlignedPosition = newPosition / this._BytesPerSector * this._BytesPerSector;
 
-        if (!Win32.SetFilePointerEx(this._DeviceHandle, (long)(this.PartitionOffset + newSectorAligmedPosition), out var newSecorAlignedOffsetFromBeginning, 0))
+        if (!Win32.SetFilePointerEx(this._DeviceHandle, (long)(this.PartitionOffset + newSectorAlignedPosition), out var newSectorAlignedOffsetFromBeginning, 0))
         {
             // A failed seek leaves both positions unchanged and returns the old position without
             // throwing.
             return (long)this._Position;
         }
-        if (newSecorAlignedOffsetFromBeginning != (long)(this.PartitionOffset + newSectorAligmedPosition))
+        if (newSectorAlignedOffsetFromBeginning != (long)(this.PartitionOffset + newSectorAlignedPosition))
         {
-            throw new EndOfStreamException($"Unable to seek to position {this.PartitionOffset + newSectorAligmedPosition}. Current position is {newPosition}");
+            throw new EndOfStreamException($"Unable to seek to position {this.PartitionOffset + newSectorAlignedPosition}. Current position is {newPosition}");
         }
 
-        this._SectorAlignedPosition = newSectorAligmedPosition;
+        this._SectorAlignedPosition = newSectorAlignedPosition;
         this._Position = newPosition;
 
         return (long)this._Position;

@@ -298,7 +298,7 @@ namespace WinFileSearch.Models
             ulong newPos = CalculatePosition(offset, origin);
 
             // Calc the sector aligned address
-            ulong newSectorPos = (newPos / _BytesPerSector) * Convert.ToUInt64(_BytesPerSector); ;
+            ulong newSectorPos = (newPos / _BytesPerSector) * Convert.ToUInt64(_BytesPerSector);
             long actualFilePos;
 
             // The OS pointer may only sit on sector boundaries, so it is moved to the enclosing
@@ -452,9 +452,9 @@ namespace WinFileSearch.Models
                 {
                     if (0 != _VolumeLocked)
                     {
-                        uint tmp = 0;
+                        uint bytesReturned = 0;
                         _VolumeLocked = Win32.DeviceIoControl(_DeviceHandle, Win32.FSCTL_UNLOCK_VOLUME, IntPtr.Zero, 0, IntPtr.Zero,
-                            0, ref tmp, IntPtr.Zero);
+                            0, ref bytesReturned, IntPtr.Zero);
 
                     }
 
@@ -513,13 +513,13 @@ namespace WinFileSearch.Models
                 {
                     // seek the device to the correct sector boundary
                     ulong lastValidAddress = partitionEnd.Value / _BytesPerSector * _BytesPerSector;
-                    long actualFilePos, actualFilePos2;
+                    long partitionEndFilePos, lastSectorFilePos;
 
                     // make sure the partition is not zero length by reading the last sector of the partition
-                    if (Win32.SetFilePointerEx(_DeviceHandle, (long)lastValidAddress, out actualFilePos, 0)
-                        && actualFilePos == (long)lastValidAddress
-                        && Win32.SetFilePointerEx(_DeviceHandle, actualFilePos - Convert.ToInt64(BytesPerSector), out actualFilePos2, 0)
-                        && actualFilePos2 == actualFilePos - Convert.ToInt64(BytesPerSector))
+                    if (Win32.SetFilePointerEx(_DeviceHandle, (long)lastValidAddress, out partitionEndFilePos, 0)
+                        && partitionEndFilePos == (long)lastValidAddress
+                        && Win32.SetFilePointerEx(_DeviceHandle, partitionEndFilePos - Convert.ToInt64(BytesPerSector), out lastSectorFilePos, 0)
+                        && lastSectorFilePos == partitionEndFilePos - Convert.ToInt64(BytesPerSector))
                     {
 
                         // if I can read the final sector of the partition, then set the length to include this partition
@@ -544,15 +544,15 @@ namespace WinFileSearch.Models
                     Seek(restorePosition);
                 }
 
-                long actualFilePos3;
+                long partitionStartFilePos;
                 // Checks that the partition start can be reached, then puts the OS file pointer
                 // back at the restored position.
-                if (!Win32.SetFilePointerEx(_DeviceHandle, (long)deviceStreamSegment.PartitionOffset, out actualFilePos3, 0))
+                if (!Win32.SetFilePointerEx(_DeviceHandle, (long)deviceStreamSegment.PartitionOffset, out partitionStartFilePos, 0))
                 {
                     Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
                 }
 
-                if (actualFilePos3 != (long)deviceStreamSegment.PartitionOffset)
+                if (partitionStartFilePos != (long)deviceStreamSegment.PartitionOffset)
                 {
                     throw new ArgumentException("Invalid partition offset.", nameof(deviceStreamSegment));
                 }

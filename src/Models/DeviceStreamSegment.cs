@@ -118,11 +118,11 @@ namespace WinFileSearch.Models
                   newPosition = _DeviceStream.CurrentPosition + (UInt64)offset;
                   if (PartitionSize != null)
                   {
-                     var UinNextPartitionOffset = PartitionOffset + (UInt64)PartitionSize;
-                     if (newPosition >= UinNextPartitionOffset)
+                     var nextPartitionOffset = PartitionOffset + (UInt64)PartitionSize;
+                     if (newPosition >= nextPartitionOffset)
                      {
                         // The last byte of the partition, e.g. offset 1000, size 500 gives 1499.
-                        newPosition = UinNextPartitionOffset - 1;
+                        newPosition = nextPartitionOffset - 1;
                      }
                   }
                   else

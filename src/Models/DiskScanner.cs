@@ -102,12 +102,12 @@ namespace WinFileSearch.Models
 		/// </summary>
 		public IPartition? Scan4DeletedPartitions(DoWorkEventArgs e, DeviceStream deviceStream)
 		{
-			const int nSectorsRead = 1024;
-			var sectorsBuffer = new byte[(ulong)deviceStream.BytesPerSector * nSectorsRead];
+			const int sectorCountInBuffer = 1024;
+			var sectorsBuffer = new byte[(ulong)deviceStream.BytesPerSector * sectorCountInBuffer];
 			int percentageOperationCompleted = 0;
 			// The scan stops at the first partition found. The caller then continues from it with
 			// Scan4DeletedFiles, and each partition returns the next one.
-			while (TryGetPartition(deviceStream, nSectorsRead, sectorsBuffer, out IPartition? partition))
+			while (TryGetPartition(deviceStream, sectorCountInBuffer, sectorsBuffer, out IPartition? partition))
 			{
 				if (CancellationPending)
 				{

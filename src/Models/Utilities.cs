@@ -61,28 +61,28 @@ namespace WinFileSearch.Models
         /// Trims the three-decimal text to about four significant digits, e.g. "12.345" becomes
         /// "12.34", "123.456" becomes "123.4", "1,234.567" becomes "1,234".
         /// </summary>
-        private static string TrimFraction(string val)
+        private static string TrimFraction(string text)
         {
-            if (val.Length <= 5)
+            if (text.Length <= 5)
             {
-                return val;
+                return text;
             }
 
             // Looks for '.' only, so in a culture whose decimal separator is ',' the point is not
             // found and the text is returned untrimmed.
-            int point = val.IndexOf('.');
+            int point = text.IndexOf('.');
 
             if (point < 0)
             {
-                return val;
+                return text;
             }
 
             return point switch
             {
-                0 or 1 => val,
-                2 => val.Substring(0, point + 3),
-                3 => val.Substring(0, point + 2),
-                _ => val.Substring(0, point),
+                0 or 1 => text,
+                2 => text.Substring(0, point + 3),
+                3 => text.Substring(0, point + 2),
+                _ => text.Substring(0, point),
             };
         }
     }

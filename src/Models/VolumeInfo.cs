@@ -64,14 +64,14 @@ namespace WinFileSearch.Models
         public String DeviceID        {
             get
             {
-                var szDeviceID = (string)Volume.Properties["DeviceID"].Value;
+                var deviceId = (string)Volume.Properties["DeviceID"].Value;
                 
-                if (string.IsNullOrEmpty(szDeviceID))
+                if (string.IsNullOrEmpty(deviceId))
                 {
                     return string.Empty;
                 }
                 
-                return szDeviceID.TrimEnd('\\');
+                return deviceId.TrimEnd('\\');
             }
         }
 
@@ -244,7 +244,7 @@ namespace WinFileSearch.Models
             {
                 ptrExtents = Marshal.AllocHGlobal(size);
 
-                uint nDone = 0;
+                uint bytesReturned = 0;
 
                 var ioControlResult = Win32.DeviceIoControl(volumeHandle,
                                                             Win32.IOCTL_VOLUME_GET_VOLUME_DISK_EXTENTS,
@@ -252,16 +252,16 @@ namespace WinFileSearch.Models
                                                             0,
                                                             ptrExtents,
                                                             size,
-                                                            ref nDone,
+                                                            ref bytesReturned,
                                                             IntPtr.Zero);
 
                 // ERROR_MORE_DATA is tolerated: the fixed buffer holds the first extent, which is
                 // all this method needs.
                 if (ioControlResult == 0)
                 {
-                    var nErr = Marshal.GetLastWin32Error();
+                    var lastError = Marshal.GetLastWin32Error();
 
-                    if (nErr != Win32.ERROR_MORE_DATA)
+                    if (lastError != Win32.ERROR_MORE_DATA)
                     {
                         Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
                     }
