@@ -64,9 +64,9 @@ namespace WinFileSearch
       MaxHeight = ActualHeight;
 
       var hwnd = new System.Windows.Interop.WindowInteropHelper(sender as Window).Handle;
-      int nLong = Win32.GetWindowLongA(hwnd, Win32.GWL_STYLE);
+      int windowStyle = Win32.GetWindowLongA(hwnd, Win32.GWL_STYLE);
       // Removes the minimize and maximize boxes from the native window style.
-      Win32.SetWindowLongA(hwnd, Win32.GWL_STYLE, nLong & ~(Win32.WS_MINIMIZEBOX | WS_MAXIMIZEBOX));
+      Win32.SetWindowLongA(hwnd, Win32.GWL_STYLE, windowStyle & ~(Win32.WS_MINIMIZEBOX | WS_MAXIMIZEBOX));
       System.Windows.Interop.HwndSource.FromHwnd(hwnd).AddHook(WndProc);
     }
 

@@ -50,8 +50,8 @@ namespace WinFileSearch {
         // The handler needs the client area in device pixels, so the WPF size is scaled by the
         // display transform. For example, a 400×300 window at 150% scaling becomes 600×450.
         var extent = new Vector(this.ActualWidth, this.ActualHeight);
-        Vector v1 = source!.CompositionTarget!.TransformToDevice.Transform(extent);
-        var clientRect = new System.Drawing.Rectangle(0, 0, Convert.ToInt32(v1.X), Convert.ToInt32(v1.Y));
+        Vector deviceExtent = source!.CompositionTarget!.TransformToDevice.Transform(extent);
+        var clientRect = new System.Drawing.Rectangle(0, 0, Convert.ToInt32(deviceExtent.X), Convert.ToInt32(deviceExtent.Y));
         PreviewHandler.SetWindow(new System.Windows.Interop.WindowInteropHelper(this).Handle, ref clientRect);
         PreviewHandler.DoPreview();
       }

@@ -805,8 +805,7 @@ public partial class FolderTreeView : TreeView, IFolderTree
     private void DeleteNetworkLocation_Click(object sender, RoutedEventArgs e)
     {
         if (e.Source is not MenuItem miDeleteNetworkLocation) return;
-        object miTag = miDeleteNetworkLocation.Tag;
-        if (miTag is not FolderTreeViewItem treeViewItem) return;
+        if (miDeleteNetworkLocation.Tag is not FolderTreeViewItem treeViewItem) return;
         if (treeViewItem.TreeNodeInfo is not TreeNodeNetLocationInfo) return;
 
         // Remove the location from settings
@@ -1580,8 +1579,8 @@ public partial class FolderTreeView : TreeView, IFolderTree
             Items.Add(diskItem);
             if (diskInfo.Disk.Dynamic == true)
             {
-                var lstVolumes = diskInfo.Disk.VolumeList.Where(v => string.IsNullOrEmpty(v.DriveLetter)).ToList();
-                if (lstVolumes.Count > 0) LoadVolumesOnDisk(lstVolumes, diskItem);
+                var volumes = diskInfo.Disk.VolumeList.Where(v => string.IsNullOrEmpty(v.DriveLetter)).ToList();
+                if (volumes.Count > 0) LoadVolumesOnDisk(volumes, diskItem);
             }
             else
             {

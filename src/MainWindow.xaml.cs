@@ -212,8 +212,8 @@ namespace WinFileSearch
             const int WS_DISABLED = 0x08000000;
             ScanProcgressDlg = new ScanProcgressDlg() { Owner = this };
             IntPtr hwnd = new System.Windows.Interop.WindowInteropHelper(this).Handle;
-            int nLong = Win32.GetWindowLongA(hwnd, Win32.GWL_STYLE);
-            Win32.SetWindowLongA(hwnd, Win32.GWL_STYLE, nLong | WS_DISABLED);
+            int windowStyle = Win32.GetWindowLongA(hwnd, Win32.GWL_STYLE);
+            Win32.SetWindowLongA(hwnd, Win32.GWL_STYLE, windowStyle | WS_DISABLED);
             ScanProcgressDlg.Show();
           }
 
@@ -366,8 +366,8 @@ namespace WinFileSearch
 
     private async void MusicBtn_Click(object sender, RoutedEventArgs e)
     {
-      string MusicPath = Environment.GetFolderPath(Environment.SpecialFolder.MyMusic);
-      await FolderTree.SetPathAsync(MusicPath);
+      string musicPath = Environment.GetFolderPath(Environment.SpecialFolder.MyMusic);
+      await FolderTree.SetPathAsync(musicPath);
     }
 
     private async void VideosBtn_Click(object sender, RoutedEventArgs e)
@@ -378,7 +378,7 @@ namespace WinFileSearch
 
     private async void DownloadsBtn_Click(object sender, RoutedEventArgs e)
     {
-      string downloadsPath = Win32.GetKownFolderPath(Win32.KnownFolder.Downloads);
+      string downloadsPath = Win32.GetKnownFolderPath(Win32.KnownFolder.Downloads);
 
       // The known-folder lookup can return an empty path, so the user is told instead of
       // navigating to nothing.

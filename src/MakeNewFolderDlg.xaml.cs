@@ -116,9 +116,9 @@ namespace WinFileSearch
             MinHeight = this.ActualHeight;
             MaxHeight = this.ActualHeight;
             IntPtr hwnd = new WindowInteropHelper((Window)sender).Handle;
-            int userstyle = Win32.GetWindowLongA(hwnd, Win32.GWL_STYLE);
-            userstyle &= ~(Win32.WS_MAXIMIZEBOX | WS_MINIMIZEBOX);
-            Win32.SetWindowLongA(hwnd, Win32.GWL_STYLE, userstyle);
+            int windowStyle = Win32.GetWindowLongA(hwnd, Win32.GWL_STYLE);
+            windowStyle &= ~(Win32.WS_MAXIMIZEBOX | WS_MINIMIZEBOX);
+            Win32.SetWindowLongA(hwnd, Win32.GWL_STYLE, windowStyle);
             // The hook needs the HWND, so it can only be added after the window has loaded.
             HwndSource.FromHwnd(hwnd).AddHook(new HwndSourceHook(WndProc));
         }

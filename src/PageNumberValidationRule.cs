@@ -29,11 +29,11 @@ namespace WinFileSearch
             }
 
             uint pageNumber;
-            if (value is uint pNumber)
+            if (value is uint number)
             {
-                pageNumber = pNumber;
+                pageNumber = number;
             }
-            else if (value is not string pString || !uint.TryParse(pString, out pageNumber))
+            else if (value is not string text || !uint.TryParse(text, out pageNumber))
             {
                 return new ValidationResult(false, $"{Resources.PageNumberValidationRule_InvalidPageNumber}");
             }

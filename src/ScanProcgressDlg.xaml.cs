@@ -40,11 +40,11 @@ namespace WinFileSearch
         {
             IntPtr hwnd = new WindowInteropHelper(this).Handle;
 
-            int userstyle = Win32.GetWindowLongA(hwnd, Win32.GWL_STYLE);
+            int windowStyle = Win32.GetWindowLongA(hwnd, Win32.GWL_STYLE);
 
-            userstyle &= ~Win32.WS_MAXIMIZEBOX;
+            windowStyle &= ~Win32.WS_MAXIMIZEBOX;
 
-			_ = Win32.SetWindowLongA(hwnd, Win32.GWL_STYLE, userstyle);
+			_ = Win32.SetWindowLongA(hwnd, Win32.GWL_STYLE, windowStyle);
 
 			ProgressText.Text = string.Empty;
             MinHeight = MaxHeight = ActualHeight;
@@ -82,12 +82,12 @@ namespace WinFileSearch
             if (!e.Cancel)
             {
                 IntPtr hwnd = new WindowInteropHelper(Application.Current.MainWindow).Handle;
-                var userstyle = Win32.GetWindowLongA(hwnd, Win32.GWL_STYLE);
+                var windowStyle = Win32.GetWindowLongA(hwnd, Win32.GWL_STYLE);
 
                 // Clears WS_DISABLED through the style bits rather than WPF, so the owner accepts
                 // input again after this dialog goes away.
-                userstyle &= ~Win32.WS_DISABLED;
-                _ = Win32.SetWindowLongA(hwnd, Win32.GWL_STYLE, userstyle);
+                windowStyle &= ~Win32.WS_DISABLED;
+                _ = Win32.SetWindowLongA(hwnd, Win32.GWL_STYLE, windowStyle);
             }
             else
 				IsClosing = false;

@@ -530,11 +530,11 @@ namespace WinFileSearch
                 var header = menuItem.Header.ToString();
                 if (!string.IsNullOrEmpty(header))
                 {
-                    var begPos = header.IndexOf('(');
+                    var openingParenthesis = header.IndexOf('(');
                     // The extensions are taken from the menu header text between "(" and ")".
                     // Headers must keep that form. Setting the TextBox text runs the binding,
                     // which parses the list into the extension set.
-                    this.ExtensionFilters.Text = header.Substring(begPos + 1).TrimEnd(')');
+                    this.ExtensionFilters.Text = header.Substring(openingParenthesis + 1).TrimEnd(')');
                 }
 
                 e.Handled = true;
@@ -1028,11 +1028,11 @@ namespace WinFileSearch
             // Pages are 1-based. For example, page 3 starts at index 200 and, with 250 results,
             // ends before index 250, so it shows 50 rows. A page number of 0 would wrap the
             // unsigned start index.
-            uint startNum = (pageNumber - 1) * SearchResultView.PageSize;
+            uint startIndex = (pageNumber - 1) * SearchResultView.PageSize;
             // The end index is capped at the item count so that a short last page, or a page past
             // the end, does not read beyond the list.
-            long endNum = Math.Min(startNum + SearchResultView.PageSize, this.AllFileListItems.Count);
-            for (uint i = startNum; i < endNum; i++)
+            long endIndex = Math.Min(startIndex + SearchResultView.PageSize, this.AllFileListItems.Count);
+            for (uint i = startIndex; i < endIndex; i++)
             {
                 _FileListItemsSource.Add(AllFileListItems[Convert.ToInt32(i)]);
             }

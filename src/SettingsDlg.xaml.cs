@@ -57,9 +57,9 @@ namespace WinFileSearch
             // If any row still has a validation error, nothing is applied and the dialog stays
             // open. ContainerFromIndex returns null for a row that has no container, which is
             // skipped.
-            for (int Idx = 0; Idx < NetLocationSettings.Count; Idx++)
+            for (int index = 0; index < NetLocationSettings.Count; index++)
             {
-                if (NetworkLocations.ItemContainerGenerator.ContainerFromIndex(Idx) is DataGridRow row && Validation.GetHasError(row))
+                if (NetworkLocations.ItemContainerGenerator.ContainerFromIndex(index) is DataGridRow row && Validation.GetHasError(row))
                 {
                     return;
                 }

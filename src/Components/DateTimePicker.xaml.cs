@@ -110,7 +110,7 @@ public partial class DateTimePicker : UserControl, INotifyPropertyChanged
 			_LastTimePickTime = now;
 				return;
 		}
-		var t = new TimeSpan(
+		var time = new TimeSpan(
 			SelectedDateTime.Value.Hour,
 			SelectedDateTime.Value.Minute,
 			SelectedDateTime.Value.Second);
@@ -120,28 +120,28 @@ public partial class DateTimePicker : UserControl, INotifyPropertyChanged
 		if (_LastTimePickTime == null)
 		{
 			//시분초 = 1초 증가
-			t += new TimeSpan(0, 0, 1);
+			time += new TimeSpan(0, 0, 1);
 		}
 		else
 		{
 			var elapsed = now - _LastTimePickTime.Value;
 			if (elapsed.TotalMilliseconds > 300)
-				t += new TimeSpan(0, 0, 1);     //시분초 = 1초 증가
+				time += new TimeSpan(0, 0, 1);     //시분초 = 1초 증가
 			else if (elapsed.TotalMilliseconds > 100)
-				t += new TimeSpan(0, 1, 0);     //시분초 = 1분 증가
+				time += new TimeSpan(0, 1, 0);     //시분초 = 1분 증가
 			else
-				t += new TimeSpan(1, 0, 0);     //시분초 = 1시간 증가
+				time += new TimeSpan(1, 0, 0);     //시분초 = 1시간 증가
 		}
 		// Wraps to midnight when the time passes 24 hours; the date itself is never advanced. For
 		// example 23:59:59 plus one hour gives 24:59:59, which is reset to 00:00:00.
-		if (t.TotalMilliseconds > 24 * 60 * 60 * 1000)
-			t = new TimeSpan(0, 0, 0);
+		if (time.TotalMilliseconds > 24 * 60 * 60 * 1000)
+			time = new TimeSpan(0, 0, 0);
 		// Rebuilt from components so the date part stays and any fractional seconds are dropped.
 		SelectedDateTime = new DateTime(
 				SelectedDateTime.Value.Year,
 				SelectedDateTime.Value.Month,
 				SelectedDateTime.Value.Day,
-				t.Hours, t.Minutes, t.Seconds);
+				time.Hours, time.Minutes, time.Seconds);
 		_LastTimePickTime = now;
 	}
 	/// <summary>
@@ -150,12 +150,12 @@ public partial class DateTimePicker : UserControl, INotifyPropertyChanged
 	private static void SelectedDateTimeChanged(
 			object sender, DependencyPropertyChangedEventArgs e)
 	{
-		if (sender is not DateTimePicker date_time_picker)
+		if (sender is not DateTimePicker picker)
 			return;
-		if (e.NewValue is System.DateTime date_time)
-			date_time_picker.OnSelectedDateTimeChanged(date_time);
+		if (e.NewValue is System.DateTime dateTime)
+			picker.OnSelectedDateTimeChanged(dateTime);
 		else
-			date_time_picker.OnSelectedDateTimeChanged(null);
+			picker.OnSelectedDateTimeChanged(null);
 	}
 	/// <summary>
 	/// 시간 값 변경 이벤트 핸들러
@@ -163,12 +163,12 @@ public partial class DateTimePicker : UserControl, INotifyPropertyChanged
 	private static void SelectedTimeChanged(
 		object sender, DependencyPropertyChangedEventArgs e)
 	{
-		if (sender is not DateTimePicker date_time_picker)
+		if (sender is not DateTimePicker picker)
 			return;
 		if (e.NewValue is DateTime d)
-			date_time_picker.OnSelectedTimeChanged(d);
+			picker.OnSelectedTimeChanged(d);
 		else
-			date_time_picker.OnSelectedTimeChanged(null);
+			picker.OnSelectedTimeChanged(null);
 	}
 	/// <summary>
 	/// 일자 값 변경 이벤트 핸들러
@@ -176,12 +176,12 @@ public partial class DateTimePicker : UserControl, INotifyPropertyChanged
 	private static void SelectedDateChanged(
 		object sender, DependencyPropertyChangedEventArgs e)
 	{
-		if (sender is not DateTimePicker date_time_picker)
+		if (sender is not DateTimePicker picker)
 			return;
 		if (e.NewValue is DateTime d)
-			date_time_picker.OnSelectedDateChanged(d);
+			picker.OnSelectedDateChanged(d);
 		else
-			date_time_picker.OnSelectedDateChanged(null);
+			picker.OnSelectedDateChanged(null);
 	}
 	/// <summary>
 	/// 변경 이벤트 핸들러
@@ -205,7 +205,7 @@ public partial class DateTimePicker : UserControl, INotifyPropertyChanged
 				return;
 			// With no prior value the new day gets DefaultTime, if set; otherwise the existing
 			// time of day is kept on the new date.
-			var date_time = current == null
+			var dateTime = current == null
 				? DefaultTime == null ? value.Value
 				: value.Value + DefaultTime.Value
 				: new DateTime(
@@ -215,7 +215,7 @@ public partial class DateTimePicker : UserControl, INotifyPropertyChanged
 					current.Value.Hour,
 					current.Value.Minute,
 					current.Value.Second);
-			SetValue(SelectedDateTimeProperty, date_time);
+			SetValue(SelectedDateTimeProperty, dateTime);
 		}
 	}
 

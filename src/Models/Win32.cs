@@ -153,7 +153,7 @@ namespace WinFileSearch.Models
 		/// <summary>
 		/// Returns an empty string when the folder cannot be found.
 		/// </summary>
-		public static string GetKownFolderPath(KnownFolder knownFolder)
+		public static string GetKnownFolderPath(KnownFolder knownFolder)
 		{
 			Guid folderId = knownFolder switch
 			{
