@@ -1118,7 +1118,7 @@ public partial class FolderTreeView : TreeView, IFolderTree
 
             // If a removed disk or partition was selected, the first root node with a directory is
             // shown in its place.
-            if (!selectedItemRemoved || !GetNextRootNodeDirecctoryToShow(out FolderTreeViewItem? rootNode, out IDirectory? directory))
+            if (!selectedItemRemoved || !GetNextRootNodeDirectoryToShow(out FolderTreeViewItem? rootNode, out IDirectory? directory))
             {
                 Mouse.OverrideCursor = null;
                 IsEnabled = true;
@@ -1136,7 +1136,7 @@ public partial class FolderTreeView : TreeView, IFolderTree
         }
     }
 
-    private bool GetNextRootNodeDirecctoryToShow([MaybeNullWhen(false)] out FolderTreeViewItem rootNode, [MaybeNullWhen(false)] out IDirectory directory)
+    private bool GetNextRootNodeDirectoryToShow([MaybeNullWhen(false)] out FolderTreeViewItem rootNode, [MaybeNullWhen(false)] out IDirectory directory)
     {
         if (Items.Count == 0)
         {

@@ -14,7 +14,7 @@ namespace WinFileSearch
     public partial class Preview : Window
     {
         #region Fields
-        private const int MAX_FILE_TILE_LENGTH = 50;
+        private const int MAX_FILE_TITLE_LENGTH = 50;
         /// <summary>
         /// Both message ids sit at 0x8000 (WM_APP) and above, so they cannot clash with system
         /// messages; WndProc below is the only place that acts on them.
@@ -41,9 +41,9 @@ namespace WinFileSearch
 
             // Keeps only the tail, where the file name is. Example: a 120-character path gives "…"
             // plus characters 70 to 119, so the title always shows at most 50 path characters.
-            if (filePath.Length > MAX_FILE_TILE_LENGTH)
+            if (filePath.Length > MAX_FILE_TITLE_LENGTH)
             {
-                Title = $"{Properties.Resources.Preview_Title} \"…{filePath.Substring(filePath.Length - MAX_FILE_TILE_LENGTH, MAX_FILE_TILE_LENGTH)}\"";
+                Title = $"{Properties.Resources.Preview_Title} \"…{filePath.Substring(filePath.Length - MAX_FILE_TITLE_LENGTH, MAX_FILE_TITLE_LENGTH)}\"";
             }
             else
             {
@@ -58,9 +58,9 @@ namespace WinFileSearch
             File = file;
             FilePath = filePath;
 
-            if (filePath.Length > MAX_FILE_TILE_LENGTH)
+            if (filePath.Length > MAX_FILE_TITLE_LENGTH)
             {
-                Title = $"{Properties.Resources.Preview_Title} \"…{filePath.Substring(filePath.Length - MAX_FILE_TILE_LENGTH, MAX_FILE_TILE_LENGTH)}\"";
+                Title = $"{Properties.Resources.Preview_Title} \"…{filePath.Substring(filePath.Length - MAX_FILE_TITLE_LENGTH, MAX_FILE_TITLE_LENGTH)}\"";
             }
             else
             {
