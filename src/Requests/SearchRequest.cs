@@ -38,35 +38,17 @@ namespace WinFileSearch.Requests
             RoundedStartDate = startDate;
 
             // Set when the end date was widened, so the plain copy below is skipped.
-            bool flag = false;
+            bool endDateWidened = false;
             if (StartDate != null && EndDate != null)
             {
-                int startYear = StartDate.Value.Year;
-                int endYear = EndDate.Value.Year;
-
-                int startMonth = StartDate.Value.Month;
-                int endMonth = EndDate.Value.Month;
-
-                int startDay = StartDate.Value.Day;
-                int endDay = EndDate.Value.Day;
-
-                int startHour = StartDate.Value.Hour;
-                int endHour = EndDate.Value.Hour;
-
-                int startMinute = StartDate.Value.Minute;
-                int endMinute = EndDate.Value.Minute;
-
-                int startSecond = StartDate.Value.Second;
-                int endSecond = EndDate.Value.Second;
-
                 // Only start and end equal to the second are widened; fractions of a second are
                 // not compared.
-                if (startYear == endYear &&
-                    startMonth == endMonth &&
-                    startDay == endDay &&
-                    startHour == endHour &&
-                    startMinute == endMinute &&
-                    startSecond == endSecond)
+                if (StartDate.Value.Year == EndDate.Value.Year &&
+                    StartDate.Value.Month == EndDate.Value.Month &&
+                    StartDate.Value.Day == EndDate.Value.Day &&
+                    StartDate.Value.Hour == EndDate.Value.Hour &&
+                    StartDate.Value.Minute == EndDate.Value.Minute &&
+                    StartDate.Value.Second == EndDate.Value.Second)
                 {
                     // Midnight means a whole day, for example 5 Jan 00:00:00 gives an end of
                     // 23:59:59.
@@ -75,23 +57,23 @@ namespace WinFileSearch.Requests
                         StartDate.Value.Hour == 0)
                     {
                         RoundedEndDate = endDate + new TimeSpan(23, 59, 59);
-                        flag = true;
+                        endDateWidened = true;
                     }
                     else if (StartDate.Value.Second == 0 &&
                         StartDate.Value.Minute == 0)
                     {
                         RoundedEndDate = endDate + new TimeSpan(0, 59, 59);
-                        flag = true;
+                        endDateWidened = true;
                     }
                     else if (StartDate.Value.Second == 0)
                     {
                         RoundedEndDate = endDate + new TimeSpan(0, 0, 59);
-                        flag = true;
+                        endDateWidened = true;
                     }
                 }
             }
 
-            if (!flag)
+            if (!endDateWidened)
             {
                 RoundedEndDate = endDate;
             }

@@ -91,33 +91,33 @@ internal class TreeNodeDiskInfo : TreeNodeDeviceInfo
 
 	public override string GetDescription()
 	{
-		var descr = new System.Text.StringBuilder();
+		var description = new System.Text.StringBuilder();
 		var healthStatus = Disk.PhysicalDisk?.HealthStatus;
 		// Health status 2 is reported as unhealthy and 1 as a warning, matching the red and orange
 		// icon colors.
-		if (healthStatus == 2)
+		if (healthStatus == PhysicalDiskInfo.HEALTHSTATUS_UNHEALTHY)
 		{
-			descr.Append(Resources.DiskUnhealthy).Append("\r\n");
+			description.Append(Resources.DiskUnhealthy).Append("\r\n");
 		}
-		else if (healthStatus == 1)
+		else if (healthStatus == PhysicalDiskInfo.HEALTHSTATUS_WARNING)
 		{
-			descr.Append(Resources.DiskHealthWarning).Append("\r\n");
+			description.Append(Resources.DiskHealthWarning).Append("\r\n");
 		}
-		descr.Append(Resources.LogicalDrivesOnDisk).Append(": ");
+		description.Append(Resources.LogicalDrivesOnDisk).Append(": ");
 		var drivesList = string.Join(", ", Disk.PartitionList.SelectMany(p => p.LogicalDrives.Select(d => d.Name)).OrderBy(n => n));
 		if (string.IsNullOrEmpty(drivesList))
 		{
-			descr.Append(Resources.None);
+			description.Append(Resources.None);
 		}
 		else
 		{
-			descr.Append(drivesList);
+			description.Append(drivesList);
 		}
 		if (Disk.Size.HasValue)
 		{
-			descr.Append(Resources.SizeInDiskDescription).Append(Models.Utilities.SizeToString(Disk.Size.Value));
+			description.Append(Resources.SizeInDiskDescription).Append(Models.Utilities.SizeToString(Disk.Size.Value));
 		}
-		return descr.ToString();
+		return description.ToString();
 	}
 
 	/// <summary>
@@ -139,11 +139,11 @@ internal class TreeNodeDiskInfo : TreeNodeDeviceInfo
 			VerticalAlignment = VerticalAlignment.Center,
 		};
 		var healthStatus = Disk.PhysicalDisk?.HealthStatus;
-		if (healthStatus == 2)
+		if (healthStatus == PhysicalDiskInfo.HEALTHSTATUS_UNHEALTHY)
 		{
 			collapsedIcon.Foreground = Brushes.Red;
 		}
-		else if (healthStatus == 1)
+		else if (healthStatus == PhysicalDiskInfo.HEALTHSTATUS_WARNING)
 		{
 			collapsedIcon.Foreground = Brushes.Orange;
 		}

@@ -66,8 +66,8 @@ internal class TreeNodeVolumeInfo : TreeNodeDeviceInfo
 	/// </summary>
 	public override string GetDescription() => Volume.Disk.PhysicalDisk?.HealthStatus switch
 	{
-		2 => $"{Resources.DiskUnhealthy}\r\n{Resources.VolumeLabel}{Volume.Label}",
-		1 => $"{Resources.DiskHealthWarning}\r\n{Resources.VolumeLabel}{Volume.Label}",
+		PhysicalDiskInfo.HEALTHSTATUS_UNHEALTHY => $"{Resources.DiskUnhealthy}\r\n{Resources.VolumeLabel}{Volume.Label}",
+		PhysicalDiskInfo.HEALTHSTATUS_WARNING => $"{Resources.DiskHealthWarning}\r\n{Resources.VolumeLabel}{Volume.Label}",
 		_ => $"{Resources.VolumeLabel}{Volume.Label}",
 	};
 	/// <summary>
@@ -80,7 +80,7 @@ internal class TreeNodeVolumeInfo : TreeNodeDeviceInfo
 	/// </summary>
 	public override TextBlock CreateCollapsedIcon()
 	{
-		var ret = new TextBlock
+		var collapsedIcon = new TextBlock
 		{
 			Text = VolumeIcon,
 			FontFamily = HasContents() ? SolidIconFont : RegularIconFont,
@@ -94,16 +94,16 @@ internal class TreeNodeVolumeInfo : TreeNodeDeviceInfo
 			// Health status 2 is shown in red and 1 in orange, matching the unhealthy and warning
 			// texts in GetDescription; any other value or a missing physical disk keeps the
 			// default foreground.
-			case 2:
-				ret.Foreground = Brushes.Red;
+			case PhysicalDiskInfo.HEALTHSTATUS_UNHEALTHY:
+				collapsedIcon.Foreground = Brushes.Red;
 				break;
-			case 1:
-				ret.Foreground = Brushes.Orange;
+			case PhysicalDiskInfo.HEALTHSTATUS_WARNING:
+				collapsedIcon.Foreground = Brushes.Orange;
 				break;
 			default:
 				break;
 		}
-		return ret;
+		return collapsedIcon;
 	}
 	/// <summary>
 	/// 확장 아이콘
@@ -121,10 +121,10 @@ internal class TreeNodeVolumeInfo : TreeNodeDeviceInfo
 	public override void UpdateIcons(
 		TextBlock? collapsedIcon, TextBlock? expandedIcon)
 	{
-		var fonts = HasContents() ? SolidIconFont : RegularIconFont;
+		var family = HasContents() ? SolidIconFont : RegularIconFont;
 		// The collapsed icon must be non-null here; only the expanded icon may be absent.
-		collapsedIcon!.FontFamily = fonts;
+		collapsedIcon!.FontFamily = family;
 		if (expandedIcon != null)
-			expandedIcon.FontFamily = fonts;
+			expandedIcon.FontFamily = family;
 	}
 }

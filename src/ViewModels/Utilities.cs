@@ -34,13 +34,13 @@ internal static class Utilities
         using var partitionStream = new PartitionStream(deletedFile.Partition);
         // FileMode.Create truncates an existing file; the dialog has already asked before
         // overwrite.
-        using var fs = new FileStream(filePath, FileMode.Create, System.IO.FileAccess.ReadWrite, System.IO.FileShare.Read);
-        using var writer = new StreamWriter(fs);
+        using var fileStream = new FileStream(filePath, FileMode.Create, System.IO.FileAccess.ReadWrite, System.IO.FileShare.Read);
+        using var writer = new StreamWriter(fileStream);
         try
         {
             // The error is shown before the streams are disposed, so a partial file may be left
             // behind.
-            deletedFile.CopyTo(partitionStream, fs);
+            deletedFile.CopyTo(partitionStream, fileStream);
         }
         catch (Exception ex)
         {
@@ -71,10 +71,10 @@ internal static class Utilities
                 () =>
                 {
                     using var partitionStream = new PartitionStream(deletedFile.Partition);
-                    using var fs = new FileStream(filePath, FileMode.Create, System.IO.FileAccess.ReadWrite, System.IO.FileShare.Read);
-                    using var writer = new StreamWriter(fs);
+                    using var fileStream = new FileStream(filePath, FileMode.Create, System.IO.FileAccess.ReadWrite, System.IO.FileShare.Read);
+                    using var writer = new StreamWriter(fileStream);
                     {
-                        deletedFile.CopyTo(partitionStream, fs);
+                        deletedFile.CopyTo(partitionStream, fileStream);
                     }
                 });
             return filePath;
