@@ -395,7 +395,7 @@ namespace WinFileSearch.FAT
             }
 
             List<LongFileNameEntry> longFileNames = new List<LongFileNameEntry>();
-            Dictionary<string, List<IDirectoryEntry>> directoryEntries = new Dictionary<string, List<IDirectoryEntry>>((int)RootEntries);
+            Dictionary<string, List<IDirectoryEntry>> directoryEntries = new Dictionary<string, List<IDirectoryEntry>>(RootEntries);
             for (int offset = 0; offset < buffer.Length; offset += 32)
             {
                 ReadOnlySpan<byte> directoryEntryBuffer = new ReadOnlySpan<byte>(buffer, offset, 32);
