@@ -220,7 +220,7 @@ namespace WinFileSearch.Models
             int sectorOffset = Convert.ToInt32(_Position - _SectorAlignedPosition);
             // Rounds offset plus count up to whole sectors. For example, offset 488 with count 100
             // gives 588, which rounds to 1024, so two sectors are read.
-            int alignedSize = (int)Convert.ToInt32((sectorOffset + count + BytesPerSector - 1) / BytesPerSector * BytesPerSector);
+            int alignedSize = Convert.ToInt32((sectorOffset + count + BytesPerSector - 1) / BytesPerSector * BytesPerSector);
 
             // The fast path reads straight into the caller's buffer. It needs an aligned position,
             // a count that is a whole number of sectors, and offset 0, because _Read always writes
