@@ -34,9 +34,9 @@ namespace WinFileSearch.Requests
         /// Throws on input that is not Base64 or not JSON; a JSON "null" returns null despite the
         /// '!' operator.
         /// </summary>
-        public static StartupRequest FromString(string s)
+        public static StartupRequest FromString(string base64)
         {
-            return JsonSerializer.Deserialize<StartupRequest>(Encoding.UTF8.GetString(Convert.FromBase64String(s)))!;
+            return JsonSerializer.Deserialize<StartupRequest>(Encoding.UTF8.GetString(Convert.FromBase64String(base64)))!;
         }
 
         public override string ToString()
