@@ -97,15 +97,11 @@ public partial class App : Application, IApplication
 		{
 			try
 			{
-				IApplication cs = this;
-
-				cs.StartupRequest = StartupRequest.FromString(e.Args[0]);
+				((IApplication)this).StartupRequest = StartupRequest.FromString(e.Args[0]);
 			}
 			catch (Exception ex)
 			{
-				IApplication cs = this;
-
-				cs.AddLogEntry(new LogEntry(ex.Message, LogLevel.Error));
+				((IApplication)this).AddLogEntry(new LogEntry(ex.Message, LogLevel.Error));
 			}
 		}
 	}
