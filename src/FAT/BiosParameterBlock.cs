@@ -454,14 +454,14 @@ namespace WinFileSearch.FAT
 
         public override bool Validate(out List<string> errorMessages)
         {
-            var ret = base.Validate(out errorMessages);
+            var isValid = base.Validate(out errorMessages);
             if (SystemID != SYSTEMID_FAT12 && SystemID != SYSTEMID_FAT16)
             {
                 errorMessages.Add(Resources.InvalidFATSystemID);
-                ret = false;
+                isValid = false;
             }
 
-            return ret;
+            return isValid;
         }
 
         /// <summary>
