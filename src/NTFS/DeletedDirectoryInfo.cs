@@ -276,7 +276,7 @@ namespace WinFileSearch.NTFS
 
             // Numbering runs on through root and allocation entries, so unnamed children stay
             // uniquely labelled across both sources.
-            int n = 1;
+            int recordIndex = 1;
 
             // Index Root
             if (DirectoryIndexRoot != null)
@@ -290,9 +290,9 @@ namespace WinFileSearch.NTFS
                     // System-and-hidden files are skipped, but directories are added even if they
                     // carry those attributes.
                     if (e.IsDirectory())
-                        SubDirectories.Add(new DeletedDirectoryInfo(partition, e, n++, this, this, IsInUse));
+                        SubDirectories.Add(new DeletedDirectoryInfo(partition, e, recordIndex++, this, this, IsInUse));
                     else if (!e.IsSystemAndHidden())
-                        Files.Add(new DeletedFileInfo(partition, e, n++, this, this, IsInUse));
+                        Files.Add(new DeletedFileInfo(partition, e, recordIndex++, this, this, IsInUse));
                 }
             }
 
@@ -302,9 +302,9 @@ namespace WinFileSearch.NTFS
                 .OrderBy(e => e.Name?.Name))
             {
                 if (e.IsDirectory())
-                    SubDirectories.Add(new DeletedDirectoryInfo(partition, e, n++, this, this, IsInUse));
+                    SubDirectories.Add(new DeletedDirectoryInfo(partition, e, recordIndex++, this, this, IsInUse));
                 else if (!e.IsSystemAndHidden())
-                    Files.Add(new DeletedFileInfo(partition, e, n++, this, this, IsInUse));
+                    Files.Add(new DeletedFileInfo(partition, e, recordIndex++, this, this, IsInUse));
             }
         }
         #endregion
