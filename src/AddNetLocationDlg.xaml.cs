@@ -55,8 +55,6 @@ namespace WinFileSearch
 
     private void AddNetLocDlg_Loaded(object sender, RoutedEventArgs e)
     {
-      const int WS_MAXIMIZEBOX = 0x10000;
-
       // Locks the height to the laid-out size while leaving width free to grow from its initial
       // value.
       MinWidth = ActualWidth;
@@ -66,18 +64,17 @@ namespace WinFileSearch
       var hwnd = new System.Windows.Interop.WindowInteropHelper(sender as Window).Handle;
       int windowStyle = Win32.GetWindowLongA(hwnd, Win32.GWL_STYLE);
       // Removes the minimize and maximize boxes from the native window style.
-      Win32.SetWindowLongA(hwnd, Win32.GWL_STYLE, windowStyle & ~(Win32.WS_MINIMIZEBOX | WS_MAXIMIZEBOX));
+      Win32.SetWindowLongA(hwnd, Win32.GWL_STYLE, windowStyle & ~(Win32.WS_MINIMIZEBOX | Win32.WS_MAXIMIZEBOX));
       System.Windows.Interop.HwndSource.FromHwnd(hwnd).AddHook(WndProc);
     }
 
     private static IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
     {
-      const int WM_NCHITTEST = 0x84;
       const int HTBORDER = 18;
 
       // Corner hits are mapped to left or right edges, and top or bottom hits to a plain border,
       // so the user can only resize horizontally.
-      if (msg == WM_NCHITTEST)
+      if (msg == Win32.WM_NCHITTEST)
       {
         handled = true;
         int wmNcHitTestResult = Win32.DefWindowProcW(hwnd, msg, wParam, lParam).ToInt32();

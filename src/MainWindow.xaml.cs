@@ -209,11 +209,10 @@ namespace WinFileSearch
           {
             // Disabling the main window's style keeps it from taking input while the modeless
             // dialog is shown.
-            const int WS_DISABLED = 0x08000000;
             ScanProcgressDlg = new ScanProcgressDlg() { Owner = this };
             IntPtr hwnd = new System.Windows.Interop.WindowInteropHelper(this).Handle;
             int windowStyle = Win32.GetWindowLongA(hwnd, Win32.GWL_STYLE);
-            Win32.SetWindowLongA(hwnd, Win32.GWL_STYLE, windowStyle | WS_DISABLED);
+            Win32.SetWindowLongA(hwnd, Win32.GWL_STYLE, windowStyle | Win32.WS_DISABLED);
             ScanProcgressDlg.Show();
           }
 

@@ -27,8 +27,6 @@ namespace WinFileSearch
         /// </summary>
         public static readonly DependencyProperty SelectedFolderProperty = DependencyProperty.Register("SelectedFolderPath", typeof(string), typeof(MakeNewFolderDlg), new UIPropertyMetadata(""));
 
-        private const int WS_MINIMIZEBOX = 0x00020000;
-
         /// <summary>
         /// Hit-test codes returned for WM_NCHITTEST. WndProc remaps corner and top/bottom codes to
         /// these so the height cannot be dragged.
@@ -117,7 +115,7 @@ namespace WinFileSearch
             MaxHeight = this.ActualHeight;
             IntPtr hwnd = new WindowInteropHelper((Window)sender).Handle;
             int windowStyle = Win32.GetWindowLongA(hwnd, Win32.GWL_STYLE);
-            windowStyle &= ~(Win32.WS_MAXIMIZEBOX | WS_MINIMIZEBOX);
+            windowStyle &= ~(Win32.WS_MAXIMIZEBOX | Win32.WS_MINIMIZEBOX);
             Win32.SetWindowLongA(hwnd, Win32.GWL_STYLE, windowStyle);
             // The hook needs the HWND, so it can only be added after the window has loaded.
             HwndSource.FromHwnd(hwnd).AddHook(new HwndSourceHook(WndProc));
