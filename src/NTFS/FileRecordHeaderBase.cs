@@ -121,8 +121,10 @@ namespace WinFileSearch.NTFS
                 }
                 // Puts the saved original bytes back, in array order, so the buffer is changed in
                 // place and later attribute parsing sees real data.
-                buffer[overwrittenValueOffset] = buffer[sector++];
-                buffer[overwrittenValueOffset + 1] = buffer[sector++];
+                byte firstOriginalByte = buffer[sector++];
+                byte secondOriginalByte = buffer[sector++];
+                buffer[overwrittenValueOffset] = firstOriginalByte;
+                buffer[overwrittenValueOffset + 1] = secondOriginalByte;
             }
         }
 
