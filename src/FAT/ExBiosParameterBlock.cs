@@ -556,11 +556,11 @@ namespace WinFileSearch.FAT
 
             // The volume label takes its times from the System Volume Information directory,
             // preferring live, valid entries in both lists.
-            if (directoryEntries.TryGetValue(string.Empty, out var volumeLabelEntries) &&
+            if (directoryEntries.TryGetValue(string.Empty, out var basicEntries) &&
                 directoryEntries.TryGetValue("System Volume Information", out var systemVolumeInformationEntries) &&
-                volumeLabelEntries.Count > 0 && systemVolumeInformationEntries.Count > 0)
+                basicEntries.Count > 0 && systemVolumeInformationEntries.Count > 0)
             {
-                var volumeEntry = volumeLabelEntries.OrderBy(l => l.IsUsed && l.IsValid ? 0 : 1).OfType<VolumeLabelEntry>().FirstOrDefault();
+                var volumeEntry = basicEntries.OrderBy(l => l.IsUsed && l.IsValid ? 0 : 1).OfType<VolumeLabelEntry>().FirstOrDefault();
                 if(volumeEntry is not null)
                 {
                     var sysVolInfoEntry = systemVolumeInformationEntries.OrderBy(l => l.IsUsed && l.IsValid ? 0 : 1).First() as EntrySet;
