@@ -76,7 +76,7 @@ public partial class FolderTreeView : TreeView, IFolderTree
             if (request.Directory.Parent == null) return;
             treeViewItem = request.RootViewItem.Items.FirstOrDefault(i =>
             {
-                return i.TreeNodeInfo is TreeNodePartitionInfoBase partitionInfo1 && partitionInfo1.Device.RootDirectory == request.Directory.Parent;
+                return i.TreeNodeInfo is TreeNodePartitionInfoBase partitionNode && partitionNode.Device.RootDirectory == request.Directory.Parent;
             });
             if (treeViewItem == null) return;
         }
@@ -134,7 +134,7 @@ public partial class FolderTreeView : TreeView, IFolderTree
             }
             if (i.TreeNodeInfo is TreeNodePartitionInfo partitionInfo)
             {
-                return partitionInfo.Partition.PartitionOffset == Convert.ToUInt64(treeNodeInfo.DeletedPartitionInfo.PartitionOffset);
+                return partitionInfo.Partition.PartitionOffset == treeNodeInfo.DeletedPartitionInfo.PartitionOffset;
             }
             return false;
         })) return;

@@ -88,7 +88,7 @@ namespace WinFileSearch {
     /// out of step.
     /// </summary>
     private readonly uint PageSize = 100U;
-    private readonly List<LogEntry> AllLogEntries = new(Convert.ToInt32(100U));
+    private readonly List<LogEntry> AllLogEntries = new(100);
     /// <summary>
     /// The last added entry and its original text are kept so an identical repeat updates that
     /// entry instead of adding a row.
