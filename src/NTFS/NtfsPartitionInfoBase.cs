@@ -323,8 +323,8 @@ namespace WinFileSearch.NTFS
                     break;
                 }
 
-                // The first pass covers 0 to 500. For example, with recordCount 2000 and i = 999: 1000 *
-                // 1000 / 2000 / 2 = 250, which is shown as 25%.
+                // The first pass covers 0 to 500. For example, with recordCount 2000 and i = 999:
+                // 1000 * 1000 / 2000 / 2 = 250, which is shown as 25%.
                 var progressPercent = (int)((i + 1L) * 1000 / recordCount / 2);
 
                 try {
@@ -368,8 +368,8 @@ namespace WinFileSearch.NTFS
                 }
 
                 // The second pass adds 500 and still divides by the MFT record count, not by the
-                // converted count. For example, with recordCount 2000 and fileIndex 999: 500 + 250 =
-                // 750.
+                // converted count. For example, with recordCount 2000 and fileIndex 999: 500 + 250
+                // = 750.
                 var progressPercent = 500 + (int)((fileIndex + 1L) * 1000 / recordCount / 2);
 
                 try {
