@@ -28,17 +28,9 @@ namespace WinFileSearch
         public static readonly DependencyProperty SelectedFolderProperty = DependencyProperty.Register("SelectedFolderPath", typeof(string), typeof(MakeNewFolderDlg), new UIPropertyMetadata(""));
 
         /// <summary>
-        /// Hit-test codes returned for WM_NCHITTEST. WndProc remaps corner and top/bottom codes to
-        /// these so the height cannot be dragged.
+        /// Hit-test code returned for WM_NCHITTEST. WndProc remaps the top/bottom codes to it, and
+        /// the corner codes to Win32.HTLEFT and Win32.HTRIGHT, so the height cannot be dragged.
         /// </summary>
-        private const int HTLEFT = 10;
-        private const int HTRIGHT = 11;
-        private const int HTTOP = 12;
-        private const int HTTOPLEFT = 13;
-        private const int HTTOPRIGHT = 14;
-        private const int HTBOTTOM = 15;
-        private const int HTBOTTOMLEFT = 16;
-        private const int HTBOTTOMRIGHT = 17;
         private const int HTBORDER = 18;
 
         public string NewFolderName
@@ -136,22 +128,22 @@ namespace WinFileSearch
 
                 switch (hit)
                 {
-                    case HTTOPLEFT:
-                    case HTBOTTOMLEFT:
-                        hit = HTLEFT;
+                    case Win32.HTTOPLEFT:
+                    case Win32.HTBOTTOMLEFT:
+                        hit = Win32.HTLEFT;
                         break;
-                    case HTTOPRIGHT:
-                    case HTBOTTOMRIGHT:
-                        hit = HTRIGHT;
+                    case Win32.HTTOPRIGHT:
+                    case Win32.HTBOTTOMRIGHT:
+                        hit = Win32.HTRIGHT;
                         break;
-                    case HTTOP:
-                    case HTBOTTOM:
+                    case Win32.HTTOP:
+                    case Win32.HTBOTTOM:
                         // HTBORDER shows no resize cursor, so the top and bottom edges cannot be
                         // dragged.
                         hit = HTBORDER;
                         break;
-                    case HTLEFT:
-                    case HTRIGHT:
+                    case Win32.HTLEFT:
+                    case Win32.HTRIGHT:
                         break;
                 }
 
